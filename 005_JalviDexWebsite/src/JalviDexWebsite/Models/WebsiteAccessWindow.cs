@@ -1,0 +1,17 @@
+using System;
+
+namespace JalviDexWebsite.Models
+{
+    /// <summary>
+    /// Nothing here requires End to follow Start. The DateTime kind is whatever the input supplied.
+    /// </summary>
+    public class WebsiteAccessWindow
+    {
+        public WebsiteAccessWindow()
+        {
+
+        }
+        public DateTime Start { get; set; }
+        public DateTime End { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using Microsoft.Win32;
+using System.Management;
+using System.Runtime.InteropServices;
+
+namespace QuadeDor
+{
+    /// <summary>
+    /// Static helper; the service process itself calls ExitWindowsEx, so only the session that
+    /// process runs in is logged off.
+    /// </summary>
+    public class UserLogoffHelper
+    {
+        // P/Invoke declaration for ExitWindowsEx
+        [DllImport("user32.dll", SetLastError = true)]
+        static extern bool ExitWindowsEx(uint uFlags, uint dwReason);
+
+        /// <summary>
+        /// The return value is ignored, so a failed logoff goes unreported to the caller.
+        /// </summary>
+        public static void LogoffCurrentUser()
+        {
+            // EWX_LOGOFF = 0, SHUTDOWN_REASON_MAJOR_APPLICATION = 0x80000000
+            ExitWindowsEx(0, 0x80000000);
+        }
+    }
+}
