@@ -694,11 +694,11 @@ namespace AppUpdater
             // Shared component manifest.
             foreach (var comp in InstallLayout.Components)
             {
-                string versionFile = Path.Combine(jalviDexDir, comp.Subdir, comp.File);
+                string versionFile = Path.Combine(jalviDexDir, comp.folder, comp.exeName);
                 string version = GetFileVersion(versionFile);
-                versions.All[comp.DisplayName] = version;
+                versions.All[comp.procName] = version;
 
-                switch (comp.DisplayName)
+                switch (comp.procName)
                 {
                     case "CysaRia": versions.CysaRia = version; break;
                     case "JalviDexManager": versions.JalviDexManager = version; break;

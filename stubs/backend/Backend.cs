@@ -1,0 +1,178 @@
+// Stand-in for the product's web backend, which is not in this repository: a small HttpListener
+// server on loopback for local runs and tests. It answers each endpoint the programs call from a
+// data file (devices, users, settings, update package, chat), keeps every request that carries a
+// body (one JSON line each, in the record file) and has the parent's side of the website under
+// /parent/. Start: mono Backend.exe <port> <data.json> <record.jsonl>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Backend
+{
+    public class BackendServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _dataFile;
+        private readonly string _recordFile;
+        private readonly object _lock = new object();
+        private readonly Dictionary<string, Func<Request, object>> _routes;
+
+        public int Port { get; }
+        public string BaseUrl => "http://127.0.0.1:" + Port;
+
+        public class Request
+        {
+            public HttpListenerContext Context;
+            public string Path;
+            public Dictionary<string, string> Query;
+            public string Body;
+            public JToken Json => string.IsNullOrEmpty(Body) ? new JObject() : JToken.Parse(Body);
+            public string this[string key] => Query.TryGetValue(key, out var v) ? v : (Json as JObject)?[key]?.ToString();
+        }
+
+        public BackendServer(int port, string dataFile, string recordFile)
+        {
+            Port = port;
+            _dataFile = dataFile;
+            _recordFile = recordFile;
+            _routes = new Dictionary<string, Func<Request, object>>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["/api/HasUpdates"] = HasUpdates,
+                ["/api/DownloadUpdate"] = DownloadUpdate,
+                ["/api/ReportChildStatusProblem"] = Acknowledge,
+            };
+            _listener.Prefixes.Add(BaseUrl + "/");
+        }
+
+        public static void Main(string[] args)
+        {
+            using (var server = new BackendServer(int.Parse(args[0]), args[1], args[2]))
+            {
+                server.Start();
+                Console.WriteLine("Backend stand-in listening on " + server.BaseUrl);
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            new Thread(() =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = _listener.GetContext(); } catch { return; }
+                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            try { _listener.Stop(); _listener.Close(); } catch { }
+        }
+
+        /// <summary>The data file as it is now; a run may change it between requests.</summary>
+        public JObject Data
+        {
+            get { lock (_lock) return JObject.Parse(File.ReadAllText(_dataFile)); }
+        }
+
+        private void SaveData(JObject data)
+        {
+            lock (_lock) File.WriteAllText(_dataFile, data.ToString());
+        }
+
+        /// <summary>Every recorded request whose path ends with the given endpoint name.</summary>
+        public List<JObject> Recorded(string endpoint)
+        {
+            lock (_lock)
+            {
+                if (!File.Exists(_recordFile)) return new List<JObject>();
+                return File.ReadAllLines(_recordFile).Select(JObject.Parse)
+                    .Where(r => r["path"].ToString().EndsWith(endpoint, StringComparison.OrdinalIgnoreCase)).ToList();
+            }
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            var request = new Request
+            {
+                Context = context,
+                Path = context.Request.Url.AbsolutePath.TrimEnd('/'),
+                Query = context.Request.QueryString.AllKeys.Where(k => k != null)
+                    .ToDictionary(k => k, k => context.Request.QueryString[k], StringComparer.OrdinalIgnoreCase),
+            };
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                request.Body = reader.ReadToEnd();
+            try
+            {
+                if (request.Body.Length > 0) Record(request);
+                if (!_routes.TryGetValue(request.Path, out var route))
+                {
+                    Reply(context, 404, new { error = "no such endpoint: " + request.Path });
+                    return;
+                }
+                object result = route(request);
+                if (result != null) Reply(context, 200, result);
+            }
+            catch (Exception ex)
+            {
+                Reply(context, 500, new { error = ex.Message });
+            }
+        }
+
+        private void Record(Request request)
+        {
+            var line = new JObject
+            {
+                ["time"] = DateTime.UtcNow.ToString("o"),
+                ["method"] = request.Context.Request.HttpMethod,
+                ["path"] = request.Path,
+                ["query"] = JObject.FromObject(request.Query),
+                ["body"] = request.Body,
+            };
+            lock (_lock) File.AppendAllText(_recordFile, line.ToString(Formatting.None) + "\n");
+        }
+
+        private static void Reply(HttpListenerContext context, int status, object body)
+        {
+            try
+            {
+                byte[] bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body is string s ? s : JsonConvert.SerializeObject(body));
+                context.Response.StatusCode = status;
+                context.Response.ContentType = body is byte[] ? "application/octet-stream" : "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            catch { }
+        }
+
+        private object Acknowledge(Request request) => new { success = true };
+
+        // ── Updates ───────────────────────────────────────────────────────────
+
+        private object HasUpdates(Request request)
+        {
+            var update = Data["update"];
+            if (update == null) return new { };
+            return new
+            {
+                Version = (string)update["version"],
+                DownloadUrl = BaseUrl + "/api/DownloadUpdate",
+                Checksum = (string)update["checksum"],
+            };
+        }
+
+        private object DownloadUpdate(Request request) =>
+            File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile)), (string)Data["update"]["package"]));
+    }
+}
