@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Backend;
+
+namespace Tests
+{
+    /// <summary>Paths, a scratch folder, a backend stand-in and program runs for the tests.</summary>
+    public sealed class TestEnv : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "jalvidex-test-" + Guid.NewGuid().ToString("N"));
+        public string State => Path.Combine(Dir, "state");
+        private BackendServer _backend;
+
+        public TestEnv()
+        {
+            Directory.CreateDirectory(State);
+        }
+
+        public string File(string relative, string content = null)
+        {
+            string path = Path.Combine(Dir, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (content != null) System.IO.File.WriteAllText(path, content);
+            return path;
+        }
+
+        public BackendServer Backend(string dataJson)
+        {
+            _backend = new BackendServer(FreePort(), File("data.json", dataJson), File("posted.jsonl"));
+            _backend.Start();
+            return _backend;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Runs a program of the build with Mono, as its README start command does, and returns its output.</summary>
+        public string Run(string exe, string args = "", params (string name, string value)[] env)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Dir,
+            };
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "cmd") + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["WINHOST_STATE"] = State;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            foreach (var (name, value) in env) psi.EnvironmentVariables[name] = value;
+            using (var process = Process.Start(psi))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output + error.Result;
+            }
+        }
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!System.IO.File.Exists(Path.Combine(dir.FullName, "JalviDex.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        public void Dispose()
+        {
+            _backend?.Dispose();
+            try { Directory.Delete(Dir, true); } catch { }
+        }
+    }
+}
