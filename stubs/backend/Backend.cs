@@ -22,6 +22,8 @@ namespace Backend
         private readonly string _recordFile;
         private readonly object _lock = new object();
         private readonly Dictionary<string, Func<Request, object>> _routes;
+        private readonly List<(string deviceId, string userId, HttpListenerResponse response)> _streams =
+            new List<(string, string, HttpListenerResponse)>();
 
         public int Port { get; }
         public string BaseUrl => "http://127.0.0.1:" + Port;
@@ -46,6 +48,9 @@ namespace Backend
                 ["/api/HasUpdates"] = HasUpdates,
                 ["/api/DownloadUpdate"] = DownloadUpdate,
                 ["/api/ReportChildStatusProblem"] = Acknowledge,
+                ["/api/notifications/sse-direct"] = OpenEventStream,
+                ["/parent/sse"] = PushEvent,
+                ["/parent/sse-drop"] = DropEventStreams,
             };
             _listener.Prefixes.Add(BaseUrl + "/");
         }
@@ -174,5 +179,62 @@ namespace Backend
 
         private object DownloadUpdate(Request request) =>
             File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile)), (string)Data["update"]["package"]));
+   
+        // ── Server-sent events ────────────────────────────────────────────────
+
+        /// <summary>Keeps a text/event-stream open for the device (and user) until the parent side drops it.</summary>
+        private object OpenEventStream(Request request)
+        {
+            var response = request.Context.Response;
+            response.ContentType = "text/event-stream";
+            response.SendChunked = true;
+            WriteToStream(response, ": connected\n\n");
+            lock (_streams) _streams.Add((request["deviceId"], request["userId"], response));
+            return null;
+        }
+
+        private static bool WriteToStream(HttpListenerResponse response, string text)
+        {
+            try
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.OutputStream.Flush();
+                return true;
+            }
+            catch { return false; }
+        }
+
+        private List<(string deviceId, string userId, HttpListenerResponse response)> Streams(Request request)
+        {
+            string deviceId = request["deviceId"], userId = request["userId"];
+            lock (_streams)
+                return _streams.Where(s => (deviceId == null || s.deviceId == deviceId) && (userId == null || s.userId == userId)).ToList();
+        }
+
+        /// <summary>Parent side: sends {event, id, data} to each open stream of the device (and user); answers how many got it.</summary>
+        private object PushEvent(Request request)
+        {
+            var json = (JObject)request.Json;
+            var text = new StringBuilder();
+            if (json["event"] != null) text.Append("event: ").Append(json["event"]).Append('\n');
+            if (json["id"] != null) text.Append("id: ").Append(json["id"]).Append('\n');
+            foreach (string line in ((string)json["data"] ?? "").Split('\n')) text.Append("data: ").Append(line).Append('\n');
+            text.Append('\n');
+            int delivered = Streams(request).Count(s => WriteToStream(s.response, text.ToString()));
+            return new { delivered };
+        }
+
+        /// <summary>Parent side: ends the open streams of the device (and user), as a dropped connection would.</summary>
+        private object DropEventStreams(Request request)
+        {
+            var dropped = Streams(request);
+            foreach (var stream in dropped)
+            {
+                try { stream.response.Close(); } catch { }
+                lock (_streams) _streams.Remove(stream);
+            }
+            return new { dropped = dropped.Count };
+        }
     }
 }
