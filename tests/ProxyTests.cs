@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    public class ProxyTests
+    {
+        /// <summary>The proxy stand-in as the managers start it: the exe with the rules file and port.</summary>
+        internal static Process StartProxy(string rulesFile, int port)
+        {
+            string exe = Path.Combine(TestEnv.Root, "stubs", "proxy", "bin", "Debug", "net48", "linux", "3EyesProxy.exe");
+            var process = Process.Start(new ProcessStartInfo(exe, $"\"{rulesFile}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return process; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            process.Kill();
+            throw new TimeoutException("proxy did not listen");
+        }
+
+        private static HttpListener Origin(int port)
+        {
+            var origin = new HttpListener();
+            origin.Prefixes.Add($"http://+:{port}/");
+            origin.Start();
+            new Thread(() =>
+            {
+                while (origin.IsListening)
+                {
+                    try
+                    {
+                        var context = origin.GetContext();
+                        byte[] body = Encoding.UTF8.GetBytes("origin says hi to " + context.Request.Url.Host);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch { return; }
+                }
+            }) { IsBackground = true }.Start();
+            return origin;
+        }
+
+        /// <summary>A request sent to the proxy itself (HttpClient would go around it for loopback hosts).</summary>
+        private static (HttpStatusCode status, string body) Get(int proxyPort, string url)
+        {
+            using (var client = new TcpClient("127.0.0.1", proxyPort))
+            {
+                var stream = client.GetStream();
+                byte[] request = Encoding.ASCII.GetBytes($"GET {url} HTTP/1.0\r\nHost: {new Uri(url).Authority}\r\nConnection: close\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                string response = new StreamReader(stream).ReadToEnd();
+                int split = response.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                return ((HttpStatusCode)int.Parse(response.Split(' ')[1]), response.Substring(split + 4));
+            }
+        }
+
+        private static string Connect(int proxyPort, string target)
+        {
+            using (var client = new TcpClient("127.0.0.1", proxyPort))
+            {
+                var stream = client.GetStream();
+                byte[] request = Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n\r\n");
+                stream.Write(request, 0, request.Length);
+                return new StreamReader(stream).ReadLine();
+            }
+        }
+
+        [Fact]
+        public void ProxyServesAllowedHostsBlocksOthersAndFollowsRuleChanges()
+        {
+            using (var env = new TestEnv())
+            {
+                int proxyPort = TestEnv.FreePort(), originPort = TestEnv.FreePort();
+                string rules = env.File("proxy_rules.json", "{\"whitelist\":[\"http://localhost/\"],\"blacklist\":[\"ads.localhost\"]}");
+                var origin = Origin(originPort);
+                var proxy = StartProxy(rules, proxyPort);
+                try
+                {
+                    var allowed = Get(proxyPort, $"http://localhost:{originPort}/page");
+                    Assert.Equal((HttpStatusCode.OK, "origin says hi to localhost"), allowed);
+
+                    var unlisted = Get(proxyPort, $"http://127.0.0.1:{originPort}/");
+                    Assert.Equal(HttpStatusCode.Forbidden, unlisted.status);
+                    Assert.Contains("127.0.0.1", unlisted.body);
+                    Assert.Equal(HttpStatusCode.Forbidden, Get(proxyPort, $"http://ads.localhost:{originPort}/").status);
+
+                    Assert.StartsWith("HTTP/1.1 200", Connect(proxyPort, $"localhost:{originPort}"));
+                    Assert.StartsWith("HTTP/1.1 403", Connect(proxyPort, $"127.0.0.1:{originPort}"));
+                    Assert.StartsWith("HTTP/1.1 403", Connect(proxyPort, $"ads.localhost:{originPort}"));
+
+                    File.WriteAllText(rules, "{\"whitelist\":[\"127.0.0.1\"],\"blacklist\":[]}");
+                    Assert.Equal(HttpStatusCode.OK, Get(proxyPort, $"http://127.0.0.1:{originPort}/").status);
+                    Assert.Equal(HttpStatusCode.Forbidden, Get(proxyPort, $"http://localhost:{originPort}/").status);
+                }
+                finally
+                {
+                    proxy.Kill();
+                    origin.Stop();
+                }
+            }
+        }
+    }
+}
