@@ -35,6 +35,29 @@ namespace Tests
             return _backend;
         }
 
+        /// <summary>
+        /// Puts a file where a Windows path in the code finds it under Mono, relative to the
+        /// working folder: File.Exists looks for the literal name, a read under MONO_IOMAP for the
+        /// name with its backslashes turned to folders (every write and delete maps too, hence cp
+        /// and rm for the literal one). Disposing removes both.
+        /// </summary>
+        public static IDisposable WindowsFile(string windowsPath, string content)
+        {
+            string mapped = Path.Combine(Environment.CurrentDirectory, windowsPath.Replace('\\', '/'));
+            string literal = Path.Combine(Environment.CurrentDirectory, windowsPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(mapped));
+            System.IO.File.WriteAllText(mapped, content);
+            Process.Start("cp", $"\"{mapped}\" \"{literal}\"").WaitForExit();
+            return new Removal(() => Process.Start("rm", $"-f \"{mapped}\" \"{literal}\"").WaitForExit());
+        }
+
+        private sealed class Removal : IDisposable
+        {
+            private Action _remove;
+            public Removal(Action remove) { _remove = remove; }
+            public void Dispose() { _remove?.Invoke(); _remove = null; }
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -8,11 +8,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Tests that change who is on the console (the winhost state folder) run one at a time.</summary>
-    [CollectionDefinition("console", DisableParallelization = true)]
+    /// <summary>Tests that change process-wide state (environment, console user) run one at a time.</summary>
+    [CollectionDefinition("process state", DisableParallelization = true)]
     public class ConsoleCollection { }
 
-    [Collection("console")]
+    [Collection("process state")]
     public class WindowsNetworkingTests
     {
         [Fact]

@@ -49,6 +49,11 @@ namespace Backend
                 ["/api/DownloadUpdate"] = DownloadUpdate,
                 ["/api/ReportChildStatusProblem"] = Acknowledge,
                 ["/api/notifications/sse-direct"] = OpenEventStream,
+                ["/api/GetChildChatMessages"] = GetChatMessages,
+                ["/api/SendChildChatMessage"] = SendChildChatMessage,
+                ["/api/MarkChatMessagesRead"] = MarkChatMessagesRead,
+                ["/api/ReportChatClientStatus"] = Acknowledge,
+                ["/parent/chat"] = ParentWritesChat,
                 ["/parent/sse"] = PushEvent,
                 ["/parent/sse-drop"] = DropEventStreams,
             };
@@ -236,5 +241,72 @@ namespace Backend
             }
             return new { dropped = dropped.Count };
         }
+   
+        // ── Chat ──────────────────────────────────────────────────────────────
+        // Messages live in the data file under chat.<deviceId>/<username>; parents under
+        // devices.<deviceId>.parents.
+
+        private JArray Conversation(JObject data, Request request)
+        {
+            var chat = (JObject)(data["chat"] ?? (data["chat"] = new JObject()));
+            string key = request["deviceId"] + "/" + request["username"];
+            return (JArray)(chat[key] ?? (chat[key] = new JArray()));
+        }
+
+        private JObject AddMessage(Request request, string from, string text, string senderName = null, string senderParentId = null)
+        {
+            lock (_lock)
+            {
+                var data = Data;
+                long id = 1 + ((JObject)data["chat"] ?? new JObject()).Properties()
+                    .SelectMany(p => p.Value).Select(m => (long)m["id"]).DefaultIfEmpty(0).Max();
+                var message = new JObject
+                {
+                    ["id"] = id, ["from"] = from, ["text"] = text, ["senderName"] = senderName,
+                    ["senderParentId"] = senderParentId, ["sentAt"] = DateTime.UtcNow, ["deliveredAt"] = DateTime.UtcNow, ["readAt"] = null,
+                };
+                Conversation(data, request).Add(message);
+                SaveData(data);
+                return message;
+            }
+        }
+
+        private object GetChatMessages(Request request)
+        {
+            var data = Data;
+            long afterId = long.Parse(request["afterId"] ?? "0");
+            var messages = Conversation(data, request);
+            return new JObject
+            {
+                ["messages"] = new JArray(messages.Where(m => (long)m["id"] > afterId)),
+                ["receipts"] = new JArray(messages.Where(m => (string)m["from"] == "child")
+                    .Select(m => new JObject { ["id"] = m["id"], ["deliveredAt"] = m["deliveredAt"], ["readAt"] = m["readAt"] })),
+                ["parents"] = data["devices"]?[request["deviceId"]]?["parents"] ?? new JArray(),
+            }.ToString();
+        }
+
+        private object SendChildChatMessage(Request request) => AddMessage(request, "child", request["message"]).ToString();
+
+        /// <summary>The child has seen these parent messages: their readAt is set.</summary>
+        private object MarkChatMessagesRead(Request request)
+        {
+            lock (_lock)
+            {
+                var data = Data;
+                var ids = request.Json["messageIds"].Select(i => (long)i).ToList();
+                int marked = 0;
+                foreach (var message in Conversation(data, request).Where(m => ids.Contains((long)m["id"])))
+                {
+                    message["readAt"] = request["readAt"];
+                    marked++;
+                }
+                SaveData(data);
+                return new { success = true, marked };
+            }
+        }
+
+        /// <summary>Parent side: a parent writes to the child ({deviceId, username, text, senderName, senderParentId}).</summary>
+        private object ParentWritesChat(Request request) =>
+            AddMessage(request, "parent", request["text"], request["senderName"], request["senderParentId"]).ToString();
     }
 }
