@@ -15,7 +15,9 @@ namespace Tests
         internal static Process StartProxy(string rulesFile, int port)
         {
             string exe = Path.Combine(TestEnv.Root, "stubs", "proxy", "bin", "Debug", "net48", "linux", "3EyesProxy.exe");
-            var process = Process.Start(new ProcessStartInfo(exe, $"\"{rulesFile}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+            var psi = new ProcessStartInfo(exe, $"\"{rulesFile}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables.Remove("JALVIDEX_BASE_URL");
+            var process = Process.Start(psi);
             for (int i = 0; i < 100; i++)
             {
                 try { using (new TcpClient("127.0.0.1", port)) return process; }

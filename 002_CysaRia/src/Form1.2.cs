@@ -84,7 +84,7 @@ namespace CysaRia
 
                 // The user name and device id are URL-escaped so that spaces or symbols in account
                 // names cannot break the query string.
-                string sseUrl = $"https://portal.example/api/notifications/sse-direct?userId={Uri.EscapeDataString(Environment.UserName)}&deviceId={Uri.EscapeDataString(device_id)}";
+                string sseUrl = $"{websiteRoot}/api/notifications/sse-direct?userId={Uri.EscapeDataString(Environment.UserName)}&deviceId={Uri.EscapeDataString(device_id)}";
 
                 _sseClient = new ServerSentEventsClient(sseUrl, TimeSpan.FromMinutes(30));
                 
@@ -411,7 +411,7 @@ namespace CysaRia
                         return;
                     }
 
-                    bool allowedOk = await TestProxyAllowsUrl("https://portal.example/");
+                    bool allowedOk = await TestProxyAllowsUrl(websiteRoot + "/");
                     bool blockedOk = await TestProxyBlocksUrl("https://nginx.org/");
 
                     // Both checks must pass: the service site must load through the proxy and the
@@ -419,7 +419,7 @@ namespace CysaRia
                     if (allowedOk && blockedOk)
                     {
                         _lastTestedProxyPid = currentPid;
-                        Logger.Info($"Proxy filter test PASSED for PID {currentPid} (portal.example reachable, nginx.org blocked)");
+                        Logger.Info($"Proxy filter test PASSED for PID {currentPid} ({websiteRoot} reachable, nginx.org blocked)");
                         return;
                     }
 
@@ -467,7 +467,7 @@ namespace CysaRia
                 var handler = new HttpClientHandler { UseProxy = false };
                 using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(8) })
                 {
-                    var req = new HttpRequestMessage(HttpMethod.Head, "https://portal.example/");
+                    var req = new HttpRequestMessage(HttpMethod.Head, websiteRoot + "/");
                     var resp = await client.SendAsync(req).ConfigureAwait(false);
                     // Any status below 500, including 4xx, counts as reachable. Only 5xx responses
                     // and exceptions such as timeout or DNS failure count as no internet.
@@ -581,7 +581,7 @@ namespace CysaRia
                     _proxyFailureCount = 0;
                     _proxyHealthTimer.Interval = 30000;
                     // Re-enable Windows proxy settings now that proxy is back up
-                    JalviDexProxy.WindowsProxy.CreateProxySettings(8080);
+                    QuadeDor.WindowsProxyByRegistry.CreateProxySettingsInWindowsRegistry(8080);
                     Logger.Info("Windows proxy re-enabled after successful restart");
                 }
                 else
@@ -591,7 +591,7 @@ namespace CysaRia
                     // device does NOT route internet traffic through a non-existent proxy.
                     // Without this, the Windows proxy setting (set at startup) points to
                     // 127.0.0.1:8080 which nothing is listening on → all internet breaks.
-                    JalviDexProxy.WindowsProxy.RemoveSystemProxy();
+                    QuadeDor.WindowsProxyByRegistry.RemoveSystemProxy();
                     Logger.Warn("Windows proxy removed - internet unfiltered until proxy is fixed");
 
                     // Report to central manager
@@ -902,7 +902,7 @@ namespace CysaRia
                             // This relies on accountInfo having been set by an earlier updateData
                             // message. Otherwise it is null, and the resulting exception is shown
                             // to the user.
-                            string url = "https://portal.example/api/GetChildAccountDevices?token=" + accountInfo.token;
+                            string url = websiteRoot + "/api/GetChildAccountDevices?token=" + accountInfo.token;
                             var response = client.GetAsync(url).Result;
                             
                             if (response.IsSuccessStatusCode)
@@ -968,7 +968,7 @@ namespace CysaRia
                     };
 
                     string json = JsonConvert.SerializeObject(updatedSettingsObj);
-                    string url = "https://portal.example/api/SetDesktopSettings";
+                    string url = websiteRoot + "/api/SetDesktopSettings";
 
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 

@@ -28,7 +28,7 @@ using JalviDexManager;
 using NLog;
 
 using JalviDexWebsite.Models;
-using JalviDexProxy;
+using QuadeDor;
 
 
 namespace CysaRia
@@ -651,7 +651,7 @@ namespace CysaRia
                 Logger.Info("Starting application shutdown...");
 
                 // Remove system proxy before shutting down
-                WindowsProxy.RemoveSystemProxy();
+                WindowsProxyByRegistry.RemoveSystemProxy();
 
                 // Send final usage data before closing
                 Logger.Info("Sending final usage data before application shutdown");

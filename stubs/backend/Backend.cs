@@ -53,6 +53,18 @@ namespace Backend
                 ["/api/SendChildChatMessage"] = SendChildChatMessage,
                 ["/api/MarkChatMessagesRead"] = MarkChatMessagesRead,
                 ["/api/ReportChatClientStatus"] = Acknowledge,
+                ["/api/GetUsersForDeviceId"] = r => Device(r)?["users"] ?? new JArray(),
+                ["/api/GetUserSettingsByDeviceId"] = r => Found(r, Device(r)?["settings"]),
+                ["/api/GetAppLimits"] = r => Device(r)?["appLimits"]?[r["username"]] ?? new JArray(),
+                ["/api/GetChildAccountDevices"] = GetChildAccountDevices,
+                ["/api/GetProxyCertificate"] = r => Found(r, Data["certificate"] == null ? null : (JToken)File.ReadAllText(DataPath((string)Data["certificate"]))),
+                ["/api/SetDesktopSettings"] = Acknowledge,
+                ["/api/ReportAppUsage"] = Acknowledge,
+                ["/api/RequestMoreTime"] = Acknowledge,
+                ["/api/CheckMoreTimeApproval"] = CheckMoreTimeApproval,
+                ["/api/RequestPermission"] = r => new { success = true, requestId = Guid.NewGuid().ToString() },
+                ["/api/CheckinCurrentUser"] = Acknowledge,
+                ["/parent/more-time"] = ParentAnswersMoreTime,
                 ["/parent/chat"] = ParentWritesChat,
                 ["/parent/sse"] = PushEvent,
                 ["/parent/sse-drop"] = DropEventStreams,
@@ -182,8 +194,60 @@ namespace Backend
             };
         }
 
-        private object DownloadUpdate(Request request) =>
-            File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile)), (string)Data["update"]["package"]));
+        private object DownloadUpdate(Request request) => File.ReadAllBytes(DataPath((string)Data["update"]["package"]));
+
+        /// <summary>A file named in the data file, relative to the data file's folder.</summary>
+        private string DataPath(string name) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile)), name);
+
+        // ── Devices (data: devices.<deviceId>.{token, users, settings, appLimits, children, parents}) ──
+
+        private JToken Device(Request request) => Data["devices"]?[request["deviceId"] ?? request["device_id"] ?? ""];
+
+        /// <summary>The value, or a 404 when the data file has none.</summary>
+        private static object Found(Request request, JToken value)
+        {
+            if (value != null) return value.Type == JTokenType.String ? (object)(string)value : value.ToString();
+            Reply(request.Context, 404, new { error = "not found" });
+            return null;
+        }
+
+        private object GetChildAccountDevices(Request request)
+        {
+            var device = ((JObject)Data["devices"] ?? new JObject()).Properties().Select(p => p.Value)
+                .FirstOrDefault(d => (string)d["token"] == request["token"]);
+            return Found(request, device?["children"]);
+        }
+
+        /// <summary>The parent's answer to a more-time request, handed out once.</summary>
+        private object CheckMoreTimeApproval(Request request)
+        {
+            lock (_lock)
+            {
+                var data = Data;
+                string key = request["deviceId"] + "/" + request["username"];
+                int minutes = (int?)data["moreTime"]?[key] ?? 0;
+                if (minutes > 0) { ((JObject)data["moreTime"]).Remove(key); SaveData(data); }
+                return new { approvedMinutes = minutes };
+            }
+        }
+
+        /// <summary>
+        /// Parent side: approves more time ({deviceId, username, approvedMinutes}); the device
+        /// gets it by SSE (extend_time) and from its next CheckMoreTimeApproval poll.
+        /// </summary>
+        private object ParentAnswersMoreTime(Request request)
+        {
+            lock (_lock)
+            {
+                var data = Data;
+                var moreTime = (JObject)(data["moreTime"] ?? (data["moreTime"] = new JObject()));
+                moreTime[request["deviceId"] + "/" + request["username"]] = int.Parse(request["approvedMinutes"]);
+                SaveData(data);
+            }
+            var text = $"event: notification\ndata: <notification><action>extend_time</action><data approvedMinutes=\"{request["approvedMinutes"]}\"/></notification>\n\n";
+            int delivered = Streams(request).Count(s => WriteToStream(s.response, text));
+            return new { success = true, delivered };
+        }
    
         // ── Server-sent events ────────────────────────────────────────────────
 

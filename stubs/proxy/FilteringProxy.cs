@@ -2,6 +2,7 @@
 // (3EyesProxy.exe) start; the real one (a bundled filter) is not in this repository. An HTTP and
 // CONNECT proxy on 127.0.0.1:8080 whose decisions come from the project's own CysaRia.DomainAcl,
 // filled from proxy_rules.json ({"whitelist":[...],"blacklist":[...]}), re-read when it changes.
+// Like the real filter, it always lets the service's own site through (JALVIDEX_BASE_URL's host).
 // Start: mono eltaBexProxy.exe <proxy_rules.json> [port]
 using System;
 using System.IO;
@@ -53,6 +54,8 @@ namespace FilteringProxy
                     var rules = written == DateTime.MinValue ? new JObject() : JObject.Parse(File.ReadAllText(_rulesFile));
                     foreach (var url in rules["whitelist"] ?? new JArray()) Acl.AddToWhitelist(HostOf((string)url), true);
                     foreach (var url in rules["blacklist"] ?? new JArray()) Acl.AddToBlacklist(HostOf((string)url), true);
+                    string serviceSite = Environment.GetEnvironmentVariable("JALVIDEX_BASE_URL");
+                    if (!string.IsNullOrEmpty(serviceSite)) Acl.AddToWhitelist(HostOf(serviceSite), false);
                     _rulesLoadedFrom = written;
                     Console.WriteLine("Rules loaded from " + _rulesFile);
                 }

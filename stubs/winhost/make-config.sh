@@ -6,6 +6,8 @@ here=$(cd "$(dirname "$0")" && pwd)
 gcc -shared -fPIC -O2 -o "$here/libwinhost.so" "$here/winhost.c"
 lib="$here/libwinhost.so"
 entries="  <dllmap dll=\"wtsapi32.dll\" target=\"$lib\"/>
+  <dllmap dll=\"user32.dll\" target=\"$lib\"/>
+  <dllmap dll=\"wininet.dll\" target=\"$lib\"/>
   <dllmap dll=\"kernel32.dll\">"
 for f in WTSGetActiveConsoleSessionId; do
   entries="$entries

@@ -136,6 +136,28 @@ namespace QuadeDor
         }
 
         /// <summary>
+        /// Removes a system proxy entry for 127.0.0.1:port that nothing listens on (left behind by a
+        /// session that ended without cleaning up). Returns whether it removed one.
+        /// </summary>
+        public static bool CleanupStaleProxy(int port)
+        {
+            if (!IsProxyConfigured(port)) return false;
+            try
+            {
+                using (var client = new System.Net.Sockets.TcpClient())
+                {
+                    client.Connect(System.Net.IPAddress.Loopback, port);
+                    return false;
+                }
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                RemoveSystemProxy();
+                return true;
+            }
+        }
+
+        /// <summary>
         /// Remove system proxy settings
         /// </summary>
         /// <returns>True if successful</returns>

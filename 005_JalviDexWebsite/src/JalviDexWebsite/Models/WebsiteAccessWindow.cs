@@ -13,5 +13,7 @@ namespace JalviDexWebsite.Models
         }
         public DateTime Start { get; set; }
         public DateTime End { get; set; }
+        /// <summary>The window's day: 0 = Sunday … 6 = Saturday.</summary>
+        public int DayOfWeek { get; set; }
     }
 }

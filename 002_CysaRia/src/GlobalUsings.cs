@@ -1,0 +1,2 @@
+global using AppUpdater;
+global using WindowsNetworking;
