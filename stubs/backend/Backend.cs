@@ -64,6 +64,12 @@ namespace Backend
                 ["/api/CheckMoreTimeApproval"] = CheckMoreTimeApproval,
                 ["/api/RequestPermission"] = r => new { success = true, requestId = Guid.NewGuid().ToString() },
                 ["/api/CheckinCurrentUser"] = Acknowledge,
+                ["/api/GetUserForDeviceId"] = r => Device(r)?["users"] ?? new JArray(),
+                ["/api/GetUpdatedSettings"] = GetUpdatedSettings,
+                ["/api/ServiceHeartbeat"] = Acknowledge,
+                ["/api/UpdateUserStatus"] = Acknowledge,
+                ["/api/LogSecurityEvent"] = Acknowledge,
+                ["/api/UploadDiagnosticLog"] = Acknowledge,
                 ["/parent/more-time"] = ParentAnswersMoreTime,
                 ["/parent/chat"] = ParentWritesChat,
                 ["/parent/sse"] = PushEvent,
@@ -216,6 +222,16 @@ namespace Backend
             var device = ((JObject)Data["devices"] ?? new JObject()).Properties().Select(p => p.Value)
                 .FirstOrDefault(d => (string)d["token"] == request["token"]);
             return Found(request, device?["children"]);
+        }
+
+        /// <summary>The settings of the device whose token it is; 204 when no device has that token.</summary>
+        private object GetUpdatedSettings(Request request)
+        {
+            var device = ((JObject)Data["devices"] ?? new JObject()).Properties().Select(p => p.Value)
+                .FirstOrDefault(d => (string)d["token"] == request["token"]);
+            if (device?["settings"] != null) return device["settings"].ToString();
+            Reply(request.Context, 204, "");
+            return null;
         }
 
         /// <summary>The parent's answer to a more-time request, handed out once.</summary>

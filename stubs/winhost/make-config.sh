@@ -8,8 +8,10 @@ lib="$here/libwinhost.so"
 entries="  <dllmap dll=\"wtsapi32.dll\" target=\"$lib\"/>
   <dllmap dll=\"user32.dll\" target=\"$lib\"/>
   <dllmap dll=\"wininet.dll\" target=\"$lib\"/>
+  <dllmap dll=\"advapi32.dll\" target=\"$lib\"/>
+  <dllmap dll=\"userenv.dll\" target=\"$lib\"/>
   <dllmap dll=\"kernel32.dll\">"
-for f in WTSGetActiveConsoleSessionId; do
+for f in WTSGetActiveConsoleSessionId CloseHandle; do
   entries="$entries
     <dllentry dll=\"$lib\" name=\"$f\" target=\"$f\"/>"
 done

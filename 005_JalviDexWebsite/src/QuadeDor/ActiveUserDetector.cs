@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZetaIpc.Runtime.Client;
 using NLog;
-using Formo;
 using Landedor;
 using JalviDexWebsite;
 

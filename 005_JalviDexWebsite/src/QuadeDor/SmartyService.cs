@@ -38,7 +38,7 @@ namespace QuadeDor
         public static NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         public static bool doRunService=true;
-        static string websiteRoot = (Environment.GetEnvironmentVariable("JALVIDEX_BASE_URL") ?? "https://guardian-app.example").TrimEnd('/');
+        internal static string websiteRoot = (Environment.GetEnvironmentVariable("JALVIDEX_BASE_URL") ?? "https://guardian-app.example").TrimEnd('/');
 
         // Child status problem reports, deduplicated per user (_lastProblemKeyByUser), in-memory only.
         private readonly Dictionary<string, (string key, DateTime at)> _lastProblemKeyByUser = new Dictionary<string, (string, DateTime)>();
@@ -1076,7 +1076,7 @@ namespace QuadeDor
                                         }
                                         
                                         // Start new SSE connection for child user login (encode userId and deviceId)
-                                        var sseUrl = $"https://guardian-app.example/api/notifications/sse-direct?userId={Uri.EscapeDataString(cleanUsername)}&deviceId={Uri.EscapeDataString(deviceId)}";
+                                        var sseUrl = $"{websiteRoot}/api/notifications/sse-direct?userId={Uri.EscapeDataString(cleanUsername)}&deviceId={Uri.EscapeDataString(deviceId)}";
                                         
                                         _sseClient = new ServerSentEventsClient(sseUrl, TimeSpan.FromMinutes(30));
                                         _sseClient.EventReceived += OnSseEventReceived;
@@ -2404,7 +2404,7 @@ namespace QuadeDor
             {
                 using (var client = CreateDirectHttpClient(30)) // bypasses the system proxy
                 {
-                    string apiUrl = "https://guardian-app.example/api/GetUserForDeviceId?deviceId=" + device_id;
+                    string apiUrl = websiteRoot + "/api/GetUserForDeviceId?deviceId=" + device_id;
                     Logger.Info("Get3EyesUsers() Calling GET API: " + apiUrl);
 
                     // Make the GET request

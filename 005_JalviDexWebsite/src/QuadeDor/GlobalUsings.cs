@@ -1,0 +1,3 @@
+global using AppUpdater;
+global using JalviDexManager;
+global using WindowsNetworking;
