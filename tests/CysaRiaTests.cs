@@ -99,7 +99,7 @@ namespace Tests
         public void SseEventsRefetchSettingsWriteTheUpdateTriggerAndExtendTime()
         {
             CysaRiaFixture.WaitFor(() => (DateTime?)_app.Field("_sseFirstConnectedTime") < DateTime.Now.AddSeconds(-10), 30);
-            string trigger = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "eltaBex", "trigger_update.txt");
+            string trigger = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "3Eyes", "trigger_update.txt");
             File.Delete(trigger);
             File.Delete(UserData("cached_settings.json"));
 

@@ -709,8 +709,8 @@ namespace CysaRia
         {
             try
             {
-                // Define trigger file path (C:\ProgramData\eltaBex\trigger_update.txt)
-                string defaultDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "eltaBex");
+                // Define trigger file path (C:\ProgramData\3Eyes\trigger_update.txt, where the service looks for it)
+                string defaultDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "3Eyes");
                 // Ensure directory exists
                 if (!Directory.Exists(defaultDataDir))
                 {

@@ -1980,7 +1980,7 @@ namespace QuadeDor
             if (DateTime.Now < todayAllowance.Start || DateTime.Now > todayAllowance.End)
             {
                 Logger.Debug($"UserIsNotAllowedToUseComputer() - User is not allowed to use computer now");
-                ipc_client.Send("<x><mustGetMoreTime></x>");
+                ipc_client.Send("<x><mustGetMoreTime/></x>");
             }
         }
 
