@@ -282,6 +282,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ComputerUsersAreThisMachinesLoginAccounts()
+        {
+            var accounts = File.ReadAllLines("/etc/passwd").Select(l => l.Split(':'))
+                .Where(f => int.Parse(f[2]) >= 1000 && int.Parse(f[2]) < 65534 && !f[6].EndsWith("nologin") && !f[6].EndsWith("false"))
+                .Select(f => f[0]);
+            Assert.Equal(accounts, Form1.GetComputerUsers());
+        }
+
+        [Fact]
         public void TheSameProblemIsReportedOncePerDay()
         {
             int before = _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "test_problem");

@@ -89,6 +89,18 @@ namespace Tests
             Assert.Equal(new[] { "ads.a.test" }, written["blacklist"].Select(u => (string)u));
         }
 
+        [Fact]
+        public void AProgramsOwnerIsReadThroughWmi()
+        {
+            var proxy = ProxyTests.StartProxy(SharedEnv.File("rules.json", "{}"), TestEnv.FreePort());
+            try
+            {
+                Assert.True((bool)Call("Is3EyesProxyRunningForUser", Environment.UserName));
+                Assert.False((bool)Call("Is3EyesProxyRunningForUser", "someone-else"));
+            }
+            finally { proxy.Kill(); }
+        }
+
         public void Dispose() { }
     }
 }
