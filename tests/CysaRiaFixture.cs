@@ -25,6 +25,7 @@ namespace Tests
         public BackendServer Backend;
         public Form1 Form;
         private readonly int _port = TestEnv.FreePort();
+        public readonly string LimitedProgram = "limitedgame" + new Random().Next(1000, 9999);
 
         public string DataJson => new JObject
         {
@@ -43,7 +44,7 @@ namespace Tests
                         computerUsers = new[] { new { computer_username = User, jalvidex_user_id = "c1" } },
                         accessWindows = new object[0],
                     }),
-                    ["appLimits"] = new JObject { [User] = new JArray(new JObject { ["processName"] = "sleep", ["dailyLimitMinutes"] = 0 }) },
+                    ["appLimits"] = new JObject { [User] = new JArray(new JObject { ["processName"] = LimitedProgram, ["dailyLimitMinutes"] = 0 }) },
                 },
             },
         }.ToString();

@@ -151,7 +151,10 @@ namespace Tests
         [Fact]
         public void AForegroundAppOverItsLimitIsClosedAndUsageIsPosted()
         {
-            var app = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false });
+            string program = _app.Env.File(_app.LimitedProgram);
+            File.Copy("/bin/sleep", program);
+            Process.Start("chmod", $"+x \"{program}\"").WaitForExit();
+            var app = Process.Start(new ProcessStartInfo(program, "300") { UseShellExecute = false });
             try
             {
                 File.WriteAllText(Path.Combine(_app.Env.State, "foreground_pid"), app.Id.ToString());
@@ -159,7 +162,7 @@ namespace Tests
 
                 CysaRiaFixture.WaitFor(() => app.HasExited, 30);
                 CysaRiaFixture.WaitFor(() => _app.Bodies("/api/ReportAppUsage").Any());
-                var usage = _app.Bodies("/api/ReportAppUsage").Last()["usage"].Single(u => (string)u["processName"] == "sleep");
+                var usage = _app.Bodies("/api/ReportAppUsage").Last()["usage"].Single(u => (string)u["processName"] == _app.LimitedProgram);
                 Assert.True((int)usage["seconds"] > 0);
             }
             finally
