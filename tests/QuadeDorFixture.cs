@@ -111,10 +111,25 @@ namespace Tests
 
         public static int[] Pids(string name) => Process.GetProcessesByName(name).Select(p => p.Id).ToArray();
 
+        private bool _loggedIn;
+        private int StatusPosts(string status) => Backend.Recorded("/api/UpdateUserStatus").Count(r => ((string)r["body"]).Contains($"\"{status}\""));
+
+        /// <summary>The child comes onto the console; returns once the service has handled it.</summary>
         public void LogIn()
         {
+            if (_loggedIn) return;
+            int before = StatusPosts("login");
             File.WriteAllText(System.IO.Path.Combine(Env.State, "console_user"), User + "\n");
-            CysaRiaFixture.WaitFor(() => Pids("CysaRia").Any() && Pids("3EyesProxy").Any() && Backend.Recorded("/api/UpdateUserStatus").Any(), 60);
+            CysaRiaFixture.WaitFor(() => StatusPosts("login") > before && Pids("CysaRia").Any() && Pids("3EyesProxy").Any(), 60);
+            _loggedIn = true;
+        }
+
+        public void LogOut()
+        {
+            int before = StatusPosts("logout");
+            File.Delete(System.IO.Path.Combine(Env.State, "console_user"));
+            _loggedIn = false;
+            CysaRiaFixture.WaitFor(() => StatusPosts("logout") > before && !Pids("CysaRia").Any() && !Pids("3EyesProxy").Any(), 30);
         }
 
         public void Dispose()

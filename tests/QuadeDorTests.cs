@@ -120,13 +120,8 @@ namespace Tests
         public void WhenTheChildLeavesTheProxyAndAgentStopAndTheLogoutIsPosted()
         {
             _qd.LogIn();
-            File.Delete(Path.Combine(_qd.Env.State, "console_user"));
-            try
-            {
-                CysaRiaFixture.WaitFor(() => !QuadeDorFixture.Pids("CysaRia").Any() && !QuadeDorFixture.Pids("3EyesProxy").Any(), 30);
-                Assert.Contains(_qd.Backend.Recorded("/api/UpdateUserStatus"), r => ((string)r["body"]).Contains("\"logout\""));
-            }
-            finally { _qd.LogIn(); }
+            _qd.LogOut();
+            Assert.Contains(_qd.Backend.Recorded("/api/UpdateUserStatus"), r => ((string)r["body"]).Contains("\"logout\""));
         }
 
         [Fact]
