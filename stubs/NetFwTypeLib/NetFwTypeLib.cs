@@ -1,6 +1,6 @@
 // Stand-in for the Windows firewall COM interop types (NetFwTypeLib, from hnetcfg.dll), which no
 // registry serves: the interfaces, enums and members WindowsFirewall.cs uses, so that it compiles.
-// There is no COM here; on Windows the real interop assembly takes its place.
+// There is no COM here, and nothing calls WindowsFirewall.
 using System.Collections;
 
 namespace NetFwTypeLib
