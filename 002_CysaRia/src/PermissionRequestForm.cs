@@ -20,7 +20,7 @@ namespace CysaRia
             ClientSize = new Size(460, 200);
             var label = new Label
             {
-                Text = $"{message}\n\nFile: {fileName}\nFrom: {originalPath}\nUser: {username}",
+                Text = $"{message}\n\nFile: {fileName}\nFrom: {originalPath}\nKept at: {blockedPath}\nUser: {username}",
                 Location = new Point(20, 15),
                 Size = new Size(420, 125),
             };
@@ -30,7 +30,6 @@ namespace CysaRia
             Controls.AddRange(new Control[] { label, requestButton, keepButton });
             AcceptButton = requestButton;
             CancelButton = keepButton;
-            Tag = blockedPath;
         }
     }
 }
