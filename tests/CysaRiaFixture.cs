@@ -98,6 +98,7 @@ namespace Tests
 
         public void Dispose()
         {
+            ((ProxyServerManager)Field("proxyManager"))?.StopExternalProxy();
             try
             {
                 OnUi(() =>

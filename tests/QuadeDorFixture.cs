@@ -135,7 +135,7 @@ namespace Tests
         public void Dispose()
         {
             File.Delete(System.IO.Path.Combine(Env.State, "console_user"));
-            foreach (var name in new[] { "QuadeDor", "CysaRia", "3EyesProxy" })
+            foreach (var name in new[] { "QuadeDor", "CysaRia", "3EyesProxy", "eltaBexProxy" })
                 foreach (var p in Process.GetProcessesByName(name)) try { p.Kill(); } catch { }
             foreach (var p in Process.GetProcessesByName("mono").Where(p => { try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Env.Dir); } catch { return false; } }))
                 try { p.Kill(); } catch { }
