@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using AppUpdater;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -37,6 +38,9 @@ namespace Tests
             using (var env = new TestEnv())
             {
                 var (_, sha) = BuildPackage(env);
+                // The device id as the service publishes it at its start (SmartyService.PersistSharedDeviceId).
+                string deviceId = WindowsNetworking.ComputerIdentifier.GetUniqueComputerId();
+                using (var key = Registry.LocalMachine.CreateSubKey(@"Software\3Eyes")) key.SetValue("device_id", deviceId);
                 string output = RunUpdater(env, sha, out var backend);
 
                 Assert.Contains("Update completed successfully!", output);
@@ -49,6 +53,7 @@ namespace Tests
 
                 var report = JObject.Parse((string)backend.Recorded("/api/ReportChildStatusProblem").Single()["body"]);
                 Assert.Equal("update_complete", (string)report["problemType"]);
+                Assert.Equal(deviceId, (string)report["deviceId"]);
                 Assert.StartsWith("<versions reporter=\"AppUpdater\"", (string)report["versionsXml"]);
                 Assert.Equal("AppUpdater", (string)JObject.Parse((string)report["healthJson"])["reporter"]);
             }

@@ -82,7 +82,7 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", env.Dir);
                 string proxyConfig = env.File("eltaBex/proxy_config.json", "{\"device_id\":\"from-proxy\"}");
-                using (var global = TestEnv.WindowsFile(@"C:\ProgramData\eltaBex\device_id.json", "{\"device_id\":\"from-global\"}"))
+                using (var global = TestEnv.WindowsFile(@"C:\ProgramData\3Eyes\device_id.json", "{\"device_id\":\"from-global\"}"))
                 {
                     Assert.Equal("from-proxy", DeviceIdResolver.Resolve(out _));
 

@@ -26,6 +26,7 @@ namespace Tests
         public Form1 Form;
         private readonly int _port = TestEnv.FreePort();
         public readonly string LimitedProgram = "limitedgame" + new Random().Next(1000, 9999);
+        public readonly string ChildId = Guid.NewGuid().ToString();
 
         public string DataJson => new JObject
         {
@@ -36,7 +37,7 @@ namespace Tests
                 {
                     ["token"] = "tok1",
                     ["users"] = new JArray(User),
-                    ["children"] = new JObject { ["c1"] = User },
+                    ["children"] = new JObject { [ChildId] = User },
                     ["settings"] = JObject.FromObject(new
                     {
                         whitelists = new[] { new { Url = "http://localhost/" } },
@@ -66,6 +67,9 @@ namespace Tests
             {
                 Form = new Form1 { WindowState = FormWindowState.Minimized, ShowInTaskbar = false };
                 created.Set();
+                // As Program.Main: a UI-thread exception (WebView2 painting without its runtime) is
+                // reported, and does not end the agent.
+                Application.ThreadException += (s, e) => Call("ReportUnhandledException", "ui_thread_exception", e.Exception);
                 Application.Run(Form);
             }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);

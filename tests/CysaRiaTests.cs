@@ -4,11 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CysaRia;
 using JalviDexWebsite.Models;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -43,6 +46,12 @@ namespace Tests
             var startup = _app.Bodies("/api/ReportChildStatusProblem").First(b => (string)b["problem_type"] == "startup_report");
             Assert.True((bool)startup["proxy_running"]);
             Assert.StartsWith("<versions reporter=\"CysaRia\"", (string)startup["component_versions"]);
+
+            // The proxy self-test (its timer's tick): the website's home page loads, a site off the whitelist does not.
+            int pid = ((ProxyServerManager)_app.Field("proxyManager")).ExternalProxyPid;
+            _app.Call("ProxyFilterTest_Tick", null, EventArgs.Empty);
+            CysaRiaFixture.WaitFor(() => (int)_app.Field("_lastTestedProxyPid") == pid, 40);
+            Assert.DoesNotContain(_app.Bodies("/api/ReportChildStatusProblem"), b => (string)b["problem_type"] == "proxy_filter_broken");
         }
 
         [Fact]
@@ -157,8 +166,8 @@ namespace Tests
             var app = Process.Start(new ProcessStartInfo(program, "300") { UseShellExecute = false });
             try
             {
+                // No refresh here: the limits fetched at start apply.
                 File.WriteAllText(Path.Combine(_app.Env.State, "foreground_pid"), app.Id.ToString());
-                ((Task)_app.Call("RefreshAppLimits")).Wait();
 
                 CysaRiaFixture.WaitFor(() => app.HasExited, 30);
                 CysaRiaFixture.WaitFor(() => _app.Bodies("/api/ReportAppUsage").Any());
@@ -201,18 +210,103 @@ namespace Tests
             permissionRequest.Wait(10000);
         }
 
-        [Fact]
-        public void ExitStopsTheProxyAndRemovesTheSystemProxy()
+        // Runs Program.Main; on a line from stdin prints the system proxy setting, clicks the tray
+        // menu's Exit, and prints the setting again as the process ends, after the agent's own
+        // exit handlers.
+        private const string TrayExitDriver = @"
+using System; using System.Linq; using System.Reflection; using System.Threading; using System.Windows.Forms; using Microsoft.Win32;
+static class TrayExit
+{
+    static void Print(string when)
+    {
+        using (var key = Registry.CurrentUser.OpenSubKey(@""Software\Microsoft\Windows\CurrentVersion\Internet Settings""))
+            Console.WriteLine(when + "": ProxyEnable="" + key.GetValue(""ProxyEnable"") + "" ProxyServer="" + (key.GetValue(""ProxyServer"") ?? ""(none)""));
+    }
+
+    [STAThread]
+    static void Main()
+    {
+        new Thread(() =>
         {
-            var proxy = (ProxyServerManager)_app.Field("proxyManager");
-            _app.OnUi(() => _app.Call("PerformGlobalCleanup"));
+            Console.ReadLine();
+            Print(""before"");
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Print(""after"");
+            var form = Application.OpenForms.OfType<CysaRia.Form1>().Single();
+            var tray = (NotifyIcon)typeof(CysaRia.Form1).GetField(""notifyIconObject"", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            form.BeginInvoke((Action)(() => tray.ContextMenu.MenuItems.Cast<MenuItem>().Single(m => m.Text == ""Exit"").PerformClick()));
+        }) { IsBackground = true }.Start();
+        typeof(CysaRia.Form1).Assembly.EntryPoint.Invoke(null, null);
+    }
+}";
+
+        [Fact]
+        public void TrayExitStopsTheProxyAndRemovesTheSystemProxy()
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory, driver = Path.Combine(bin, "TrayExit.exe");
+            File.WriteAllText(_app.Env.File("TrayExit.cs"), TrayExitDriver);
+            Assert.Equal(0, RunToEnd(new ProcessStartInfo("mcs", $"-out:\"{driver}\" -r:\"{Path.Combine(bin, "CysaRia.exe")}\" -r:System.Windows.Forms.dll \"{_app.Env.File("TrayExit.cs")}\"")).code);
+            File.Copy(Path.Combine(bin, "CysaRia.exe.config"), driver + ".config", true);
+
+            // The agent of this test hands port 8080 to the one started here, until it ends.
+            var healthTimer = (Timer)_app.Field("_proxyHealthTimer");
+            _app.OnUi(() => healthTimer.Stop());
+            ((ProxyServerManager)_app.Field("proxyManager")).StopExternalProxy();
             try
             {
-                Assert.False(proxy.IsExternalProxyRunning);
-                Assert.Equal("0", ProxySetting("ProxyEnable"));
-                Assert.Null(ProxySetting("ProxyServer"));
+                int startups = _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "startup_report");
+                var (code, output) = RunToEnd(new ProcessStartInfo("mono", $"\"{driver}\"") { RedirectStandardInput = true }, process =>
+                {
+                    CysaRiaFixture.WaitFor(() => _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "startup_report") > startups, 90);
+                    process.StandardInput.WriteLine("exit");
+                });
+                Assert.Equal(0, code);
+                Assert.Contains("before: ProxyEnable=1 ProxyServer=127.0.0.1:8080", output);
+                Assert.Contains("after: ProxyEnable=0 ProxyServer=(none)", output);
             }
-            finally { ((Task)_app.Call("TryStartProxyAndEnableSettings")).Wait(); }
+            finally
+            {
+                ((Task)_app.Call("TryStartProxyAndEnableSettings")).Wait();
+                _app.OnUi(() => healthTimer.Start());
+            }
+        }
+
+        private static (int code, string output) RunToEnd(ProcessStartInfo psi, Action<Process> whileRunning = null)
+        {
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+            using (var process = Process.Start(psi))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEndAsync();
+                try { whileRunning?.Invoke(process); }
+                finally { if (!process.WaitForExit(60000)) process.Kill(); }
+                return (process.ExitCode, output.Result + error.Result);
+            }
+        }
+
+        /// <summary>A message of the registration page, as WebView2 hands it to the agent.</summary>
+        private sealed class WebMessage : RealProxy
+        {
+            private readonly string _message;
+            private WebMessage(string message) : base(typeof(CoreWebView2).Assembly.GetType("Microsoft.Web.WebView2.Core.Raw.ICoreWebView2WebMessageReceivedEventArgs")) { _message = message; }
+            public override IMessage Invoke(IMessage call) => new ReturnMessage(_message, null, 0, null, (IMethodCallMessage)call);
+
+            public static CoreWebView2WebMessageReceivedEventArgs Args(string message) => (CoreWebView2WebMessageReceivedEventArgs)Activator.CreateInstance(
+                typeof(CoreWebView2WebMessageReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { new WebMessage(message).GetTransparentProxy() }, null);
+        }
+
+        [Fact]
+        public void RegistrationPutsTheFamilysChildrenInTheSharedUserList()
+        {
+            string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "eltaBex", "shared_users.json");
+            File.Delete(shared);
+            _app.OnUi(() => _app.Call("CoreWebView2_WebMessageReceived", null, WebMessage.Args("updateData|tok1")));
+            CysaRiaFixture.WaitFor(() => _app.Bodies("/api/SetDesktopSettings").Any());
+            _app.OnUi(() => _app.Call("CoreWebView2_WebMessageReceived", null, WebMessage.Args("userCreated|" + _app.User)));
+
+            CysaRiaFixture.WaitFor(() => File.Exists(shared) && File.ReadAllText(shared).Contains(_app.ChildId));
+            var child = JArray.Parse(File.ReadAllText(shared)).Single(u => (string)u["UserId"] == _app.ChildId);
+            Assert.Equal(_app.User, (string)child["Username"]);
         }
 
         // ── Rules ─────────────────────────────────────────────────────────────

@@ -158,7 +158,8 @@ namespace CysaRia
         {
             try
             {
-                string url = $"{websiteRoot}/api/GetAppLimits?deviceId={Uri.EscapeDataString(device_id ?? "")}&username={Uri.EscapeDataString(current_username ?? Environment.UserName)}";
+                // The constructor calls this before Form1_Load sets device_id and current_username.
+                string url = $"{websiteRoot}/api/GetAppLimits?deviceId={Uri.EscapeDataString(device_id ?? ComputerIdentifier.GetUniqueComputerId())}&username={Uri.EscapeDataString(current_username ?? GetCurrentUsername().ToLower())}";
                 using (var client = CreateDirectHttpClient(30))
                 {
                     string json = await client.GetStringAsync(url);

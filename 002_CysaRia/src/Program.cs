@@ -17,7 +17,7 @@ namespace CysaRia
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (s, e) => Form1.ReportUnhandledException("ui_thread_exception", e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Form1.ReportUnhandledException("unhandled_exception", e.ExceptionObject as Exception);
-            Application.ApplicationExit += (s, e) => Form1.PerformGlobalCleanup();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Form1.PerformGlobalCleanup();
 
             // Hidden from the start: Form1_Load hides the window too, but changing ShowInTaskbar
             // there recreates the window while it loads.

@@ -23,7 +23,7 @@ namespace ChatApp
                 return id;
             }
 
-            string globalPath = @"C:\ProgramData\eltaBex\device_id.json";
+            string globalPath = @"C:\ProgramData\3Eyes\device_id.json";
             id = ReadDeviceIdField(globalPath);
             if (!string.IsNullOrWhiteSpace(id))
             {

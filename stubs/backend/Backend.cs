@@ -45,6 +45,7 @@ namespace Backend
             _recordFile = recordFile;
             _routes = new Dictionary<string, Func<Request, object>>(StringComparer.OrdinalIgnoreCase)
             {
+                [""] = HomePage,
                 ["/api/HasUpdates"] = HasUpdates,
                 ["/api/DownloadUpdate"] = DownloadUpdate,
                 ["/api/ReportChildStatusProblem"] = Acknowledge,
@@ -185,6 +186,16 @@ namespace Backend
         }
 
         private object Acknowledge(Request request) => new { success = true };
+
+        /// <summary>The website's home page, a plain page (the agent's proxy self-test loads it).</summary>
+        private object HomePage(Request request)
+        {
+            byte[] page = Encoding.UTF8.GetBytes("<html><body>JalviDex</body></html>");
+            request.Context.Response.ContentType = "text/html";
+            request.Context.Response.OutputStream.Write(page, 0, page.Length);
+            request.Context.Response.Close();
+            return null;
+        }
 
         // ── Updates ───────────────────────────────────────────────────────────
 

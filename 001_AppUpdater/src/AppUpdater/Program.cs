@@ -327,14 +327,14 @@ namespace AppUpdater
 
         /// <summary>
         /// Resolves the device's stable eltaBex ID from device_id.json
-        /// (C:\ProgramData\eltaBex, then the local application data folder) or
-        /// the registry. Falls back to a clearly-marked unresolved id rather
+        /// (C:\ProgramData\3Eyes, where the service publishes it, then the local application
+        /// data folder) or the registry. Falls back to a clearly-marked unresolved id rather
         /// than using the machine name as the deviceId.
         /// </summary>
         private static string TryGetDeviceId()
         {
             string[] candidatePaths = {
-                @"C:\ProgramData\eltaBex\device_id.json",
+                @"C:\ProgramData\3Eyes\device_id.json",
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "eltaBex", "device_id.json")
             };
 
@@ -362,7 +362,7 @@ namespace AppUpdater
 
             try
             {
-                using (var key = Registry.LocalMachine.OpenSubKey(@"Software\eltaBex"))
+                using (var key = Registry.LocalMachine.OpenSubKey(@"Software\3Eyes"))
                 {
                     string regId = key?.GetValue("device_id") as string;
                     if (!string.IsNullOrWhiteSpace(regId))

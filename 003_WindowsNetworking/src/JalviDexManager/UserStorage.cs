@@ -20,7 +20,7 @@ namespace JalviDexManager
                 : new Dictionary<string, string>();
         }
 
-        public void SetUser(string key, string value) => _users[key] = value;
+        public void SetUser(string userId, string username) => _users[username] = userId;
 
         public void SaveToDisk() => File.WriteAllText(_filePath, JsonConvert.SerializeObject(_users, Formatting.Indented));
 
