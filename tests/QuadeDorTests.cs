@@ -34,7 +34,8 @@ namespace Tests
         {
             _qd.LogIn();
             Assert.Contains(_qd.Backend.Recorded("/api/UpdateUserStatus"), r => ((string)r["body"]).Contains("\"login\""));
-            Assert.Contains("SSE: Started SSE connection for user '" + _qd.User + "'", _qd.Log);
+            // The login is posted before the rules channel opens.
+            CysaRiaFixture.WaitFor(() => _qd.Log.Contains("SSE: Started SSE connection for user '" + _qd.User + "'"));
             Assert.NotEmpty(QuadeDorFixture.Pids("CysaRia"));
             Assert.NotEmpty(QuadeDorFixture.Pids("3EyesProxy"));
         }
@@ -66,7 +67,9 @@ namespace Tests
             string program = _qd.Env.File(_qd.BlacklistedProgram);
             File.Copy("/bin/sleep", program, true);
             Process.Start("chmod", $"+x \"{program}\"").WaitForExit();
-            var game = Process.Start(program, "300");
+            // Deaf to SIGTERM, which Mono's CloseMainWindow sends, as a program without a window is
+            // to CloseMainWindow on Windows: the service's Kill ends it.
+            var game = Process.Start("sh", $"-c 'trap \"\" TERM; exec \"{program}\" 300'");
             try
             {
                 CysaRiaFixture.WaitFor(() => game.HasExited, 30);
