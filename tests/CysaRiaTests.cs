@@ -163,13 +163,21 @@ namespace Tests
             string program = _app.Env.File(_app.LimitedProgram);
             File.Copy("/bin/sleep", program);
             Process.Start("chmod", $"+x \"{program}\"").WaitForExit();
-            var app = Process.Start(new ProcessStartInfo(program, "300") { UseShellExecute = false });
+            Process app = null;
+            // No refresh here: the limits fetched at start apply.
+            void RunInFront()
+            {
+                app = Process.Start(new ProcessStartInfo(program, "300") { UseShellExecute = false });
+                File.WriteAllText(Path.Combine(_app.Env.State, "foreground_pid"), app.Id.ToString());
+                CysaRiaFixture.WaitFor(() => app.HasExited, 30);
+            }
             try
             {
-                // No refresh here: the limits fetched at start apply.
-                File.WriteAllText(Path.Combine(_app.Env.State, "foreground_pid"), app.Id.ToString());
-
-                CysaRiaFixture.WaitFor(() => app.HasExited, 30);
+                RunInFront();
+                // Closed in under a whole second of focus, it has no second to report yet: a second
+                // start adds to today's time, and that closing reports it.
+                System.Threading.Thread.Sleep(3000);
+                if (!_app.Bodies("/api/ReportAppUsage").Any()) RunInFront();
                 CysaRiaFixture.WaitFor(() => _app.Bodies("/api/ReportAppUsage").Any());
                 var usage = _app.Bodies("/api/ReportAppUsage").Last()["usage"].Single(u => (string)u["processName"] == _app.LimitedProgram);
                 Assert.True((int)usage["seconds"] > 0);
@@ -177,7 +185,7 @@ namespace Tests
             finally
             {
                 File.Delete(Path.Combine(_app.Env.State, "foreground_pid"));
-                if (!app.HasExited) app.Kill();
+                if (app != null && !app.HasExited) app.Kill();
             }
         }
 
