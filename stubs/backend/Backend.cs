@@ -171,13 +171,13 @@ namespace Backend
             lock (_lock) File.AppendAllText(_recordFile, line.ToString(Formatting.None) + "\n");
         }
 
-        private static void Reply(HttpListenerContext context, int status, object body)
+        private static void Reply(HttpListenerContext context, int status, object body, string contentType = null)
         {
             try
             {
                 byte[] bytes = body as byte[] ?? Encoding.UTF8.GetBytes(body is string s ? s : JsonConvert.SerializeObject(body));
                 context.Response.StatusCode = status;
-                context.Response.ContentType = body is byte[] ? "application/octet-stream" : "application/json";
+                context.Response.ContentType = contentType ?? (body is byte[] ? "application/octet-stream" : "application/json");
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
@@ -190,10 +190,7 @@ namespace Backend
         /// <summary>The website's home page, a plain page (the agent's proxy self-test loads it).</summary>
         private object HomePage(Request request)
         {
-            byte[] page = Encoding.UTF8.GetBytes("<html><body>JalviDex</body></html>");
-            request.Context.Response.ContentType = "text/html";
-            request.Context.Response.OutputStream.Write(page, 0, page.Length);
-            request.Context.Response.Close();
+            Reply(request.Context, 200, "<html><body>JalviDex</body></html>", "text/html");
             return null;
         }
 
