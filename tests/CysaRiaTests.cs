@@ -252,7 +252,7 @@ static class TrayExit
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory, driver = Path.Combine(bin, "TrayExit.exe");
             File.WriteAllText(_app.Env.File("TrayExit.cs"), TrayExitDriver);
-            Assert.Equal(0, RunToEnd(new ProcessStartInfo("mcs", $"-out:\"{driver}\" -r:\"{Path.Combine(bin, "CysaRia.exe")}\" -r:System.Windows.Forms.dll \"{_app.Env.File("TrayExit.cs")}\"")).code);
+            Assert.Equal(0, TestEnv.RunToEnd(new ProcessStartInfo("mcs", $"-out:\"{driver}\" -r:\"{Path.Combine(bin, "CysaRia.exe")}\" -r:System.Windows.Forms.dll \"{_app.Env.File("TrayExit.cs")}\""), null, 60000).code);
             File.Copy(Path.Combine(bin, "CysaRia.exe.config"), driver + ".config", true);
 
             // The agent of this test hands port 8080 to the one started here, until it ends.
@@ -261,12 +261,13 @@ static class TrayExit
             ((ProxyServerManager)_app.Field("proxyManager")).StopExternalProxy();
             try
             {
-                int startups = _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "startup_report");
-                var (code, output) = RunToEnd(new ProcessStartInfo("mono", $"\"{driver}\"") { RedirectStandardInput = true }, process =>
+                int Startups() => _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "startup_report");
+                int before = Startups();
+                var (code, output) = TestEnv.RunToEnd(new ProcessStartInfo("mono", $"\"{driver}\"") { RedirectStandardInput = true }, process =>
                 {
-                    CysaRiaFixture.WaitFor(() => _app.Bodies("/api/ReportChildStatusProblem").Count(b => (string)b["problem_type"] == "startup_report") > startups, 90);
+                    CysaRiaFixture.WaitFor(() => Startups() > before, 90);
                     process.StandardInput.WriteLine("exit");
-                });
+                }, 60000);
                 Assert.Equal(0, code);
                 Assert.Contains("before: ProxyEnable=1 ProxyServer=127.0.0.1:8080", output);
                 Assert.Contains("after: ProxyEnable=0 ProxyServer=(none)", output);
@@ -275,20 +276,6 @@ static class TrayExit
             {
                 ((Task)_app.Call("TryStartProxyAndEnableSettings")).Wait();
                 _app.OnUi(() => healthTimer.Start());
-            }
-        }
-
-        private static (int code, string output) RunToEnd(ProcessStartInfo psi, Action<Process> whileRunning = null)
-        {
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = psi.RedirectStandardError = true;
-            using (var process = Process.Start(psi))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEndAsync();
-                try { whileRunning?.Invoke(process); }
-                finally { if (!process.WaitForExit(60000)) process.Kill(); }
-                return (process.ExitCode, output.Result + error.Result);
             }
         }
 

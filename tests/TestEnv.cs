@@ -72,21 +72,27 @@ namespace Tests
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args)
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 WorkingDirectory = Dir,
             };
             psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "cmd") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["WINHOST_STATE"] = State;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             foreach (var (name, value) in env) psi.EnvironmentVariables[name] = value;
+            return RunToEnd(psi).output;
+        }
+
+        /// <summary>Runs a program to its end (after whileRunning, killed past timeoutMs) and returns its exit code and output.</summary>
+        public static (int code, string output) RunToEnd(ProcessStartInfo psi, Action<Process> whileRunning = null, int timeoutMs = -1)
+        {
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = psi.RedirectStandardError = true;
             using (var process = Process.Start(psi))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output + error.Result;
+                var output = process.StandardOutput.ReadToEndAsync();
+                try { whileRunning?.Invoke(process); }
+                finally { if (!process.WaitForExit(timeoutMs)) process.Kill(); }
+                return (process.ExitCode, output.Result + error.Result);
             }
         }
 
