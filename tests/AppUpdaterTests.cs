@@ -59,18 +59,38 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void WrongChecksumAbortsWithNothingCopiedAndNothingReported()
+        [Theory]
+        [InlineData("0000000000000000000000000000000000000000000000000000000000000000", "CHECKSUM MISMATCH")]
+        [InlineData("", "Server did not provide a checksum")]
+        public void WrongOrMissingChecksumAbortsWithNothingCopiedAndNothingReported(string checksum, string message)
         {
             using (var env = new TestEnv())
             {
                 BuildPackage(env);
-                string output = RunUpdater(env, new string('0', 64), out var backend);
+                string output = RunUpdater(env, checksum, out var backend);
 
-                Assert.Contains("CHECKSUM MISMATCH", output);
+                Assert.Contains(message, output);
                 Assert.DoesNotContain("Update completed successfully!", output);
                 Assert.False(Directory.Exists(Path.Combine(env.Dir, "install", "Service")));
                 Assert.Empty(backend.Recorded("/api/ReportChildStatusProblem"));
+            }
+        }
+
+        [Fact]
+        public void FileThatCannotBeReplacedKeepsItsOldVersionAndTheUpdateIsReportedFailed()
+        {
+            using (var env = new TestEnv())
+            {
+                var (_, sha) = BuildPackage(env);
+                string installed = env.File(Path.Combine("install", "CysaRia", "CysaRia.payload"), "old");
+                env.File(Path.Combine("install", "CysaRia", "CysaRia.payload.bak", "in-the-way"), "x");
+                string output = RunUpdater(env, sha, out var backend);
+
+                Assert.Contains("Error applying update", output);
+                Assert.DoesNotContain("Update completed successfully!", output);
+                Assert.Equal("old", File.ReadAllText(installed));
+                var report = JObject.Parse((string)backend.Recorded("/api/ReportChildStatusProblem").Single()["body"]);
+                Assert.Equal("update_failed", (string)report["problemType"]);
             }
         }
 

@@ -100,6 +100,11 @@ namespace Tests
                     File.WriteAllText(rules, "{\"whitelist\":[\"127.0.0.1\"],\"blacklist\":[]}");
                     Assert.Equal(HttpStatusCode.OK, Get(proxyPort, $"http://127.0.0.1:{originPort}/").status);
                     Assert.Equal(HttpStatusCode.Forbidden, Get(proxyPort, $"http://localhost:{originPort}/").status);
+
+                    // An entry matches its own host and the hosts below it, not a host that merely ends with it.
+                    File.WriteAllText(rules, "{\"whitelist\":[\"calhost\",\"127.0.0.1\"],\"blacklist\":[\"27.0.0.1\"]}");
+                    Assert.Equal(HttpStatusCode.Forbidden, Get(proxyPort, $"http://localhost:{originPort}/").status);
+                    Assert.Equal(HttpStatusCode.OK, Get(proxyPort, $"http://127.0.0.1:{originPort}/").status);
                 }
                 finally
                 {

@@ -93,7 +93,8 @@ namespace AppUpdater
                 // Backslashes and single quotes are escaped for the WQL string literal.
                 using (var qs = new System.Management.ManagementObjectSearcher(
                     "SELECT StartMode FROM Win32_Service WHERE Name='" + name.Replace("\\", "\\\\").Replace("'", "\\'") + "'"))
-                    foreach (System.Management.ManagementObject o in qs.Get()) using (o)
+                using (var results = qs.Get())
+                    foreach (System.Management.ManagementObject o in results) using (o)
                         return o["StartMode"]?.ToString() ?? "unknown";
             }
             catch { }
@@ -422,9 +423,17 @@ namespace AppUpdater
                     dwStateAction      = 0,  // WTD_STATEACTION_VERIFY (single frame)
                 };
 
-                uint result = WinVerifyTrust(IntPtr.Zero,
-                    WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
-                Marshal.FreeHGlobal(pInfo);
+                uint result;
+                try
+                {
+                    result = WinVerifyTrust(IntPtr.Zero,
+                        WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(pInfo, typeof(WINTRUST_FILE_INFO));
+                    Marshal.FreeHGlobal(pInfo);
+                }
 
                 return result == 0 ? "true" : "false";
             }

@@ -159,7 +159,7 @@ namespace AppUpdater
 
                 // Verify the SHA-256 of the downloaded package against the server-provided
                 // checksum BEFORE extracting/applying — refuse to install a tampered or
-                // corrupted package. Skipped only if the server omitted a checksum.
+                // corrupted package. A package the server gives no checksum for is refused too.
                 if (!string.IsNullOrWhiteSpace(updateInfo.Checksum))
                 {
                     Console.WriteLine("Verifying checksum...");
@@ -176,7 +176,8 @@ namespace AppUpdater
                 }
                 else
                 {
-                    Console.WriteLine("WARNING: server did not provide a checksum — proceeding without verification.");
+                    Console.WriteLine("Server did not provide a checksum — aborting.");
+                    return;
                 }
 
                 Console.WriteLine("Extracting update package...");
@@ -200,11 +201,13 @@ namespace AppUpdater
                     serviceWasRunning = StopQuadeDor();
 
                     Console.WriteLine("\n--- Stopping CysaRia processes ---");
-                    KillProcesses("CysaRia");
+                    bool survived = !KillProcesses("CysaRia");
                     Console.WriteLine("\n--- Stopping eltaBexChat processes ---");
-                    KillProcesses("eltaBexChat");
+                    survived |= !KillProcesses("eltaBexChat");
                     Console.WriteLine("\n--- Stopping JalviDexManager processes ---");
-                    KillProcesses("JalviDexManager");
+                    survived |= !KillProcesses("JalviDexManager");
+                    if (survived)
+                        throw new InvalidOperationException("component processes survived and keep their files locked");
                 }
                 else
                 {
@@ -540,8 +543,8 @@ namespace AppUpdater
             }
         }
 
-        // Best-effort in-place update: each file swapped via .bak so a failed
-        // copy can be rolled back. The target is never deleted first, so
+        // In-place update: each file swapped via .bak so a failed copy can be
+        // rolled back, and the failure ends the update. The target is never deleted first, so
         // runtime data that ships no payload files survives; this is strictly
         // additive/replacing.
         static void CopyDirectoryContentsCore(string sourceDir, string targetDir)
@@ -586,6 +589,7 @@ namespace AppUpdater
                         }
                         catch { }
                     }
+                    throw;
                 }
             }
 
@@ -987,6 +991,8 @@ namespace AppUpdater
 
                 using (var process = Process.Start(psi))
                 {
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     process.WaitForExit(30000);
                     return process.ExitCode == 0;
                 }

@@ -69,8 +69,8 @@ namespace CysaRia
         {
             if (string.IsNullOrWhiteSpace(domain)) return;
             // Reversing the domain makes "a.example.com" walk "moc.elpmaxe.a", so the shared
-            // suffix is matched first.
-            var reversed = domain.ToCharArray();
+            // suffix is matched first. Hosts are compared in lower case, as Uri.Host gives them.
+            var reversed = domain.ToLowerInvariant().ToCharArray();
             Array.Reverse(reversed);
 
             var current = root;
@@ -94,7 +94,7 @@ namespace CysaRia
         private bool Remove(TrieNode root, string domain)
         {
             if (string.IsNullOrWhiteSpace(domain)) return false;
-            var reversed = domain.ToCharArray();
+            var reversed = domain.ToLowerInvariant().ToCharArray();
             Array.Reverse(reversed);
             return RemoveRecursive(root, reversed, 0);
         }
@@ -151,8 +151,8 @@ namespace CysaRia
             foreach (var c in reversed)
             {
                 // The check runs before consuming the next character. A terminal node that allows
-                // subdomains therefore matches any longer host continuing past it.
-                if (current.IsTerminal && current.AllowsSubdomains) return true;
+                // subdomains therefore matches any longer host continuing past it with a dot.
+                if (current.IsTerminal && current.AllowsSubdomains && c == '.') return true;
                 if (!current.Children.TryGetValue(c, out var node)) return false;
                 current = node;
             }
