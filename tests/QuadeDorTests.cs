@@ -98,6 +98,13 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(downloads, "notes.txt")));
             Assert.NotEmpty(Directory.GetFiles(_qd.Path($"C:/Users/{_qd.User}/AppData/Local/3Eyes/BlockedFiles"), "*.blocked"));
             CysaRiaFixture.WaitFor(() => File.ReadAllText(agentLog).Contains("<blocked_download>"));
+
+            // A browser finishes a download by renaming its partial file to the final name.
+            File.WriteAllText(Path.Combine(downloads, "setup.exe"), "MZ downloaded program");
+            Process.Start("cp", $"\"{Path.Combine(downloads, "setup.exe")}\" \"{Path.Combine(watched, "setup.exe.crdownload")}\"").WaitForExit();
+            Process.Start("mv", $"\"{Path.Combine(watched, "setup.exe.crdownload")}\" \"{Path.Combine(watched, "setup.exe")}\"").WaitForExit();
+            CysaRiaFixture.WaitFor(() => File.Exists(Path.Combine(downloads, "setup.BLOCKED.txt")));
+            Assert.False(File.Exists(Path.Combine(downloads, "setup.exe")));
         }
 
         [Fact]

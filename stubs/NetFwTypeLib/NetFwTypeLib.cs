@@ -40,6 +40,7 @@ namespace NetFwTypeLib
     {
         int CurrentProfileTypes { get; }
         INetFwRules Rules { get; }
-        NET_FW_ACTION_ this[NET_FW_PROFILE_TYPE2_ profileType] { get; set; }
+        // The indexed property DefaultOutboundAction, which C# reaches through its accessor.
+        void set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_ profileType, NET_FW_ACTION_ action);
     }
 }

@@ -166,8 +166,8 @@ namespace Landedor
                 _apiBaseUrl = apiBaseUrl
             };
 
-            bool ok = await TrySendPayloadAsync(payload).ConfigureAwait(false);
-            if (ok)
+            bool? ok = await TrySendPayloadAsync(payload).ConfigureAwait(false);
+            if (ok == true)
             {
                 lock (_lastSuccessLock)
                 {
@@ -180,17 +180,18 @@ namespace Landedor
             else
             {
                 // Serialized with the anonymous type's property names as written, including
-                // _apiBaseUrl.
-                EnqueueForRetry(payload);
+                // _apiBaseUrl. A payload the server rejected for good is not queued.
+                if (ok == false) EnqueueForRetry(payload);
                 return false;
             }
         }
 
         /// <summary>
-        /// Takes either a fresh anonymous payload or a JObject parsed from the queue. Any exception
-        /// becomes false, so callers only ever see a bool.
+        /// Takes either a fresh anonymous payload or a JObject parsed from the queue. Returns true
+        /// when sent, null when the server rejected it for good (a 4xx other than 408 and 429),
+        /// and false for any other failure, exceptions included, which is worth a retry.
         /// </summary>
-        private static async Task<bool> TrySendPayloadAsync(object payload)
+        private static async Task<bool?> TrySendPayloadAsync(object payload)
         {
             try
             {
@@ -208,8 +209,8 @@ namespace Landedor
                 using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                 using (var resp = await Http.PostAsync(url, content).ConfigureAwait(false))
                 {
-                    // Any non-2xx status, 4xx included, counts as a failure and leaves the entry
-                    // queued.
+                    // A 4xx other than 408 and 429 is a rejection for good; any other non-2xx
+                    // status counts as a failure and leaves the entry queued.
                     if (resp.IsSuccessStatusCode)
                     {
                         BootstrapLogger.Info($"DiagnosticUploader: sent {dict["problemType"] ?? "?"}");
@@ -217,6 +218,8 @@ namespace Landedor
                     }
                     BootstrapLogger.Warn(
                         $"DiagnosticUploader: server returned {(int)resp.StatusCode} for {dict["problemType"] ?? "?"}");
+                    int status = (int)resp.StatusCode;
+                    if (status >= 400 && status < 500 && status != 408 && status != 429) return null;
                     return false;
                 }
             }
@@ -294,10 +297,10 @@ namespace Landedor
                 try { payload = JObject.Parse(raw); }
                 catch { continue; }
 
-                bool ok = await TrySendPayloadAsync(payload).ConfigureAwait(false);
+                bool? ok = await TrySendPayloadAsync(payload).ConfigureAwait(false);
                 // Stops at the first failure and puts that line and every later one back, keeping
-                // their order.
-                if (!ok)
+                // their order. A line the server rejected for good is dropped.
+                if (ok == false)
                 {
                     stillFailing.Add(raw);
                     // Once one send fails, stop draining so we don't hammer.

@@ -73,8 +73,9 @@ namespace QuadeDor
             {
                 // Returns on the first instance, so any later processors are ignored.
                 using (var searcher = new ManagementObjectSearcher("Select ProcessorID From Win32_processor"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
                         using (obj)
                         {
@@ -96,8 +97,9 @@ namespace QuadeDor
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
                         using (obj)
                         {
@@ -120,8 +122,9 @@ namespace QuadeDor
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
                         using (obj)
                         {
@@ -151,8 +154,9 @@ namespace QuadeDor
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BIOS"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
                         using (obj)
                         {

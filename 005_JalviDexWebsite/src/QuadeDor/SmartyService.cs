@@ -1426,6 +1426,8 @@ namespace QuadeDor
                 
                 // Handle file creation events (new downloads)
                 watcher.Created += (sender, e) => OnFileDownloaded(fullUsername, cleanUsername, e);
+                // Browsers finish a download by renaming their partial file to the final name.
+                watcher.Renamed += (sender, e) => OnFileDownloaded(fullUsername, cleanUsername, e);
                 
                 watcher.EnableRaisingEvents = true;
                 _downloadWatchers[fullUsername] = watcher;
@@ -1764,7 +1766,7 @@ namespace QuadeDor
                 // Check if this is a permission response from user
                 if (jsonMessage.StartsWith("<permission_response>") && jsonMessage.EndsWith("</permission_response>"))
                 {
-                    string jsonContent = jsonMessage.Substring(21, jsonMessage.Length - 42);
+                    string jsonContent = jsonMessage.Substring(21, jsonMessage.Length - 43);
                     HandlePermissionResponse(jsonContent);
                 }
             }
@@ -1820,7 +1822,8 @@ namespace QuadeDor
         {
             try
             {
-                string secureBlockedDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "3Eyes", "BlockedFiles");
+                // The child's own secure storage, where BlockExecutableFile moved the file.
+                string secureBlockedDir = Path.Combine(@"C:\Users", username, "AppData", "Local", "3Eyes", "BlockedFiles");
                 
                 if (!Directory.Exists(secureBlockedDir))
                 {
@@ -2069,14 +2072,14 @@ namespace QuadeDor
             var uri = new Uri(url);
             
             // Check if URL is in blacklist
-            if (allUserSettings.blacklists.Any(x => x.Url.StartsWith(url)))
+            if (allUserSettings.blacklists.Any(x => url.StartsWith(x.Url)))
             {
                 Logger.Debug($"Blocked blacklist url:{url}");
                 return false;
             }
 
             // Check if URL is in whitelist
-            if (allUserSettings.whitelists.Any(x => x.Url.StartsWith(url)))
+            if (allUserSettings.whitelists.Any(x => url.StartsWith(x.Url)))
             {
                 Logger.Debug($"whitelist Allowed url:{url}");
                 return true;

@@ -15,12 +15,12 @@ namespace QuadeDor
         static extern bool ExitWindowsEx(uint uFlags, uint dwReason);
 
         /// <summary>
-        /// The return value is ignored, so a failed logoff goes unreported to the caller.
+        /// Returns false when the logoff failed.
         /// </summary>
-        public static void LogoffCurrentUser()
+        public static bool LogoffCurrentUser()
         {
             // EWX_LOGOFF = 0, SHUTDOWN_REASON_MAJOR_APPLICATION = 0x80000000
-            ExitWindowsEx(0, 0x80000000);
+            return ExitWindowsEx(0, 0x80000000);
         }
     }
 }

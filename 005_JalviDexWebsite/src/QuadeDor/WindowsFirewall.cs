@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using NetFwTypeLib;
@@ -132,9 +133,9 @@ namespace QuadeDor
                 var fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(tNetFwPolicy2);
                 int CurrentProfiles = fwPolicy2.CurrentProfileTypes;
 
-                // The rule collection is changed while it is being enumerated; any failure this
-                // causes ends up in the catch and returns false.
-                foreach (INetFwRule rule in fwPolicy2.Rules)
+                // The rules are copied to a list first, so removing them does not disturb the
+                // enumeration.
+                foreach (INetFwRule rule in fwPolicy2.Rules.Cast<INetFwRule>().ToList())
                 {
 
                     if (rule.Name.IndexOf("SmartyVideo_") != -1)
@@ -228,9 +229,9 @@ namespace QuadeDor
         public void BlockDefault()
         {
             INetFwPolicy2 fireWallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC] = NET_FW_ACTION_.NET_FW_ACTION_BLOCK;
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE] = NET_FW_ACTION_.NET_FW_ACTION_BLOCK;
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN] = NET_FW_ACTION_.NET_FW_ACTION_BLOCK;
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC, NET_FW_ACTION_.NET_FW_ACTION_BLOCK);
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE, NET_FW_ACTION_.NET_FW_ACTION_BLOCK);
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN, NET_FW_ACTION_.NET_FW_ACTION_BLOCK);
         }
 
         /// <summary>
@@ -239,9 +240,9 @@ namespace QuadeDor
         public void AllowDefault()
         {
             INetFwPolicy2 fireWallPolicy = (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC] = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE] = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-            fireWallPolicy[NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN] = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PUBLIC, NET_FW_ACTION_.NET_FW_ACTION_ALLOW);
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_PRIVATE, NET_FW_ACTION_.NET_FW_ACTION_ALLOW);
+            fireWallPolicy.set_DefaultOutboundAction(NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_DOMAIN, NET_FW_ACTION_.NET_FW_ACTION_ALLOW);
         }
     }
 }

@@ -266,23 +266,26 @@ namespace QuadeDor
             try
             {
                 // Enumeration runs outside the lock, so slow WTS calls do not block Start or Stop.
-                // A failed enumeration yields an empty set, which the removal pass below treats as
-                // every cached session having logged out.
+                // A failed enumeration yields null and the tick is skipped, so no cached session
+                // is taken as logged out.
                 var currentSessions = GetCurrentWtsSessions();
+                if (currentSessions == null) return;
 
                 lock (_lockObject)
                 {
+                    // StopMonitoring may have cleared the cache while this tick enumerated.
+                    if (!_isMonitoring) return;
                     // Check for new sessions (logins) and session state changes
                     foreach (var kvp in currentSessions)
                     {
                         var sessionId = kvp.Key;
                         var sessionInfo = kvp.Value;
 
-                        if (!_activeSessions.ContainsKey(sessionId))
+                        if (!_activeSessions.TryGetValue(sessionId, out var cached) ||
+                            (string.IsNullOrEmpty(cached.Username) && !string.IsNullOrEmpty(sessionInfo.Username)))
                         {
-                            // A new session is cached even without a username. After that only
-                            // State is compared, so a username that appears later on the same id
-                            // raises no login.
+                            // A new session is cached even without a username. One cached without
+                            // a username counts as new again once a user signs in on it.
                             _activeSessions[sessionId] = sessionInfo;
 
                             // New session detected - check if it's a valid user session
@@ -425,7 +428,7 @@ namespace QuadeDor
         private void RefreshSessionList()
         {
             // The caller must hold _lockObject, because this writes _activeSessions directly.
-            var currentSessions = GetCurrentWtsSessions();
+            var currentSessions = GetCurrentWtsSessions() ?? new Dictionary<int, UserSessionInfo>();
             foreach (var session in currentSessions)
             {
                 _activeSessions[session.Key] = session.Value;
@@ -457,7 +460,7 @@ namespace QuadeDor
         /// </summary>
         private Dictionary<int, UserSessionInfo> GetCurrentWtsSessions()
         {
-            // Always returns a dictionary, which is empty when enumeration fails or throws.
+            // Returns null when enumeration fails or throws.
             var sessions = new Dictionary<int, UserSessionInfo>();
             IntPtr hServer = WTS_CURRENT_SERVER_HANDLE;
             IntPtr ppSessionInfo = IntPtr.Zero;
@@ -494,11 +497,13 @@ namespace QuadeDor
                 else
                 {
                     Logger.Error("❌ WTSEnumerateSessions failed");
+                    sessions = null;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Error($"❌ Error getting WTS sessions: {ex.Message}");
+                sessions = null;
             }
             finally
             {
