@@ -328,6 +328,28 @@ static class TrayExit
         }
 
         [Fact]
+        public void AWindowsEndIsWarnedOfThoughTheSameLevelWasShownForAnEarlierWindow()
+        {
+            var settings = (AllUserSettings)_app.Field("allUserSettings");
+            var now = DateTime.Now;
+            settings.accessWindows = new List<WebsiteAccessWindow> { new WebsiteAccessWindow { DayOfWeek = (int)now.DayOfWeek, Start = now.Date, End = now.AddMinutes(10) } };
+            // The 15-minute warning of a window that ended two hours ago.
+            ((HashSet<int>)_app.Field("_shownWarnings")).Add(15);
+            _app.SetField("_firstWarningShownAt", now.AddHours(-2).AddMinutes(-15));
+            try
+            {
+                _app.OnUi(() => _app.Call("CheckAccessWindowStatusAsync"));
+                CysaRiaFixture.WaitFor(() => _app.OnUi(() => Application.OpenForms.OfType<TimeWarningPopup>().Any()));
+            }
+            finally
+            {
+                settings.accessWindows = new List<WebsiteAccessWindow>();
+                ((HashSet<int>)_app.Field("_shownWarnings")).Clear();
+                _app.OnUi(() => { foreach (var popup in Application.OpenForms.OfType<TimeWarningPopup>().ToList()) popup.Close(); });
+            }
+        }
+
+        [Fact]
         public void TemporaryAccessKeepsTheBlockerAwayUntilItEnds()
         {
             var settings = (AllUserSettings)_app.Field("allUserSettings");

@@ -268,7 +268,9 @@ namespace CysaRia
         {
             try
             {
-                bool wasHealthy = _sseIsHealthy;
+                // The close and error handlers clear the flag between checks. Events received and
+                // no polling running means the last check found SSE healthy.
+                bool wasHealthy = _sseIsHealthy || (_lastSseEventReceived.HasValue && _settingsPollingTimer?.Enabled == false);
 
                 // Check if SSE is healthy - no events in last 2 minutes indicates problem
                 bool sseTimedOut = false;
@@ -1043,6 +1045,7 @@ namespace CysaRia
             {
                 // Enumerate all children (user accounts)
                 foreach (DirectoryEntry child in computerEntry.Children)
+                using (child)
                 {
                     // Check if the entry is a user account
                     if (child.SchemaClassName == "User" && child.Name != "WDAGUtilityAccount" 

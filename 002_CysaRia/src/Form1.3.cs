@@ -199,7 +199,7 @@ namespace CysaRia
                 {
                     client.Proxy = new WebProxy();
                     var users_str = String.Join(",", GetComputerUsers().ToArray());
-                    string transformUrl = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id={device_id}&computer_name={GetComputerName()}&username={GetCurrentUsername()}";
+                    string transformUrl = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id={Uri.EscapeDataString(device_id ?? "")}&computer_name={Uri.EscapeDataString(GetComputerName() ?? "")}&username={Uri.EscapeDataString(GetCurrentUsername())}";
                     Logger.Debug("GetLatestUserSettings() URL:" + transformUrl);
                     string res = client.DownloadString(transformUrl);
                     // An empty or whitespace response returns without touching the cache or proxy

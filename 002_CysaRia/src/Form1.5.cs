@@ -174,12 +174,10 @@ namespace CysaRia
         // Helper method to check if warning should be shown
         private bool ShouldShowWarning(int warningMinutes)
         {
-            // Clear warnings at midnight for new day
-            if (_shownWarnings.Count > 0 && DateTime.Now.Hour == 0 && DateTime.Now.Minute < 2)
+            // Warnings come in the last 15 minutes of a window, so levels first shown longer ago
+            // than that belong to an earlier window or day and are cleared.
+            if (_shownWarnings.Count > 0 && DateTime.Now - _firstWarningShownAt > TimeSpan.FromMinutes(15))
             {
-                // The reset only happens if a check runs between 00:00 and 00:01. Levels are
-                // stored as plain minute values, so a level already shown for one window also
-                // suppresses that level for any later window until the reset.
                 _shownWarnings.Clear();
             }
 
@@ -190,6 +188,7 @@ namespace CysaRia
         // Helper method to mark warning as shown
         private void MarkWarningShown(int warningMinutes)
         {
+            if (_shownWarnings.Count == 0) _firstWarningShownAt = DateTime.Now;
             _shownWarnings.Add(warningMinutes);
         }
 
@@ -551,8 +550,11 @@ namespace CysaRia
                 // Start polling for more-time approval (fallback if SSE push doesn't arrive)
                 StartMoreTimePollTimer();
 
-                // Show as modal dialog to block all interaction
-                _currentBlocker.ShowDialog();
+                // Show as modal dialog to block all interaction. A closed modal form is not
+                // disposed by closing it.
+                var blocker = _currentBlocker;
+                blocker.ShowDialog();
+                blocker.Dispose();
             }
             catch (Exception ex)
             {

@@ -378,7 +378,7 @@ namespace CysaRia
                 else
                 {
                     var minutes = (int)timeSpan.TotalMinutes;
-                    return minutes > 1 ? $"{minutes} minutes from now" : "less than 1 minute from now";
+                    return minutes > 1 ? $"{minutes} minutes from now" : minutes == 1 ? "1 minute from now" : "less than 1 minute from now";
                 }
             }
             catch (Exception ex)
