@@ -113,13 +113,15 @@ namespace ChatApp
             }
         }
 
-        /// <summary>True when another live <c>dalvoMex</c> process runs for
-        /// the same Windows user.</summary>
+        /// <summary>True when another live <c>dalvoMex</c> process, started
+        /// before this one, runs for the same Windows user, so of two launches
+        /// only the later one exits.</summary>
         private static bool AnotherInstanceOfSameUserAlreadyRunning()
         {
             try
             {
                 int selfPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+                DateTime selfStart = System.Diagnostics.Process.GetCurrentProcess().StartTime;
                 string self;
                 // Any failure to read this process's own SID makes the check answer false, leaving
                 // the decision to the mutex.
@@ -139,7 +141,8 @@ namespace ChatApp
                         // An owner that cannot be read (access denied, process already gone)
                         // yields null and is treated as a different user, never as a match.
                         string owner = GetProcessOwnerSid(p.Id);
-                        if (!string.IsNullOrEmpty(owner) && string.Equals(owner, self, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(owner) && string.Equals(owner, self, StringComparison.OrdinalIgnoreCase)
+                            && p.StartTime < selfStart)
                             return true;
                     }
                     catch

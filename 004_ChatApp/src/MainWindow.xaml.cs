@@ -645,9 +645,13 @@ namespace ChatApp
             finally
             {
                 _isPolling = false;
-                // Runs after failures too, so once any message is loaded the "Reconnecting…" text
-                // set in the catch is overwritten here when the attempt ends.
-                if (_messages.Count > 0) ConnectionStatus.Text = "Online";
+                // Only after a poll that succeeded, so the "Reconnecting…" text set in the catch
+                // stays; the color a failed send set is cleared with it.
+                if (_messages.Count > 0 && _consecutivePollFailures == 0)
+                {
+                    ConnectionStatus.Text = "Online";
+                    ConnectionStatus.ClearValue(System.Windows.Controls.TextBlock.ForegroundProperty);
+                }
             }
         }
 
