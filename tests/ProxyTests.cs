@@ -27,26 +27,32 @@ namespace Tests
             throw new TimeoutException("proxy did not listen");
         }
 
-        private static HttpListener Origin(int port)
+        private static HttpListener Origin(int port) => Listen($"http://+:{port}/", context =>
         {
-            var origin = new HttpListener();
-            origin.Prefixes.Add($"http://+:{port}/");
-            origin.Start();
+            byte[] body = Encoding.UTF8.GetBytes("origin says hi to " + context.Request.Url.Host);
+            context.Response.OutputStream.Write(body, 0, body.Length);
+        });
+
+        /// <summary>An HTTP server on prefix that answers each request with answer, until stopped.</summary>
+        internal static HttpListener Listen(string prefix, Action<HttpListenerContext> answer)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
             new Thread(() =>
             {
-                while (origin.IsListening)
+                while (listener.IsListening)
                 {
                     try
                     {
-                        var context = origin.GetContext();
-                        byte[] body = Encoding.UTF8.GetBytes("origin says hi to " + context.Request.Url.Host);
-                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        var context = listener.GetContext();
+                        answer(context);
                         context.Response.Close();
                     }
                     catch { return; }
                 }
             }) { IsBackground = true }.Start();
-            return origin;
+            return listener;
         }
 
         /// <summary>A request sent to the proxy itself (HttpClient would go around it for loopback hosts).</summary>

@@ -105,25 +105,13 @@ namespace Tests
         public void AQueuedDiagnosticTheServerRejectsIsDroppedAndTheLaterOnesAreDelivered()
         {
             var received = new List<string>();
-            var server = new System.Net.HttpListener();
             string baseUrl = $"http://127.0.0.1:{TestEnv.FreePort()}";
-            server.Prefixes.Add(baseUrl + "/");
-            server.Start();
-            new System.Threading.Thread(() =>
+            var server = ProxyTests.Listen(baseUrl + "/", context =>
             {
-                while (server.IsListening)
-                {
-                    try
-                    {
-                        var context = server.GetContext();
-                        string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                        lock (received) received.Add(body);
-                        context.Response.StatusCode = body.Contains("malformed") ? 400 : 200;
-                        context.Response.Close();
-                    }
-                    catch { return; }
-                }
-            }) { IsBackground = true }.Start();
+                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                lock (received) received.Add(body);
+                context.Response.StatusCode = body.Contains("malformed") ? 400 : 200;
+            });
             string component = "Test" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(@"C:\ProgramData\3Eyes\Logs"); // as the uploader does
             using (TestEnv.WindowsFile(Path.Combine(@"C:\ProgramData\3Eyes\Logs", "diagnostic-queue.jsonl"), string.Join("\n", new[] { "malformed", "queued" }.Select(p =>

@@ -120,8 +120,9 @@ namespace ChatApp
         {
             try
             {
-                int selfPid = System.Diagnostics.Process.GetCurrentProcess().Id;
-                DateTime selfStart = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+                var current = System.Diagnostics.Process.GetCurrentProcess();
+                int selfPid = current.Id;
+                DateTime selfStart = current.StartTime;
                 string self;
                 // Any failure to read this process's own SID makes the check answer false, leaving
                 // the decision to the mutex.
