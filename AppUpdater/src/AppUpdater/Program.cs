@@ -349,7 +349,7 @@ namespace AppUpdater
                     string json = File.ReadAllText(path);
                     if (string.IsNullOrWhiteSpace(json)) continue;
 
-                    var obj = Newtonsoft.Json.Linq.JToken.Parse(json);
+                    var obj = JToken.Parse(json);
                     string id = obj["device_id"]?.ToString();
                     if (!string.IsNullOrWhiteSpace(id))
                     {

@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using Timer = System.Threading.Timer;
 
 namespace CysaRia
 {

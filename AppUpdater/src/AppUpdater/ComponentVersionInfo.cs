@@ -153,7 +153,7 @@ namespace AppUpdater
         public static string GetVersionXml(string reportingApp, string installBaseDir = null)
         {
             var snap = Snapshot(reportingApp, installBaseDir);
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.Append("<versions reporter=\"").Append(XmlEscape(snap.Reporter)).Append('"');
             sb.Append(" machine=\"").Append(XmlEscape(snap.MachineName)).Append('"');
             sb.Append(" os=\"").Append(XmlEscape(snap.OsVersion)).Append('"');
@@ -313,8 +313,7 @@ namespace AppUpdater
                 {
                     // Refresh forces a fresh status read instead of a cached one.
                     sc.Refresh();
-                    var s = sc.Status;
-                    return s.ToString();
+                    return sc.Status.ToString();
                 }
             }
             catch { return "unknown"; }
