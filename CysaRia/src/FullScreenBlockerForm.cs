@@ -182,7 +182,7 @@ namespace CysaRia
             }
         }
 
-        private void FullScreenBlockerForm_Load_1(object sender, EventArgs e)
+        private void FullScreenBlockerForm_Load(object sender, EventArgs e)
         {
             try
             {
@@ -220,7 +220,7 @@ namespace CysaRia
             }
             catch (Exception ex)
             {
-                Logger.Error($"Error in FullScreenBlockerForm_Load_1: {ex.Message}");
+                Logger.Error($"Error in FullScreenBlockerForm_Load: {ex.Message}");
             }
         }
 
@@ -251,7 +251,7 @@ namespace CysaRia
                     message += "No upcoming access windows found.\n\n";
                 }
 
-                message += $"{todaysUsage}{" \n\n"}";
+                message += todaysUsage + " \n\n";
                 
                 message += "Please ask a parent for more time or wait until your next access window.";
                 
@@ -291,7 +291,7 @@ namespace CysaRia
                     message += "No upcoming access windows found.\n\n";
                 }
 
-                message += $"{todaysUsage}{" \n\n"}";
+                message += todaysUsage + " \n\n";
 
                 message += "Please ask a parent for more time or wait until your next access window.";
                 

@@ -117,8 +117,7 @@ namespace CysaRia
                     Logger.Info($"Calling CheckinCurrentUser API: {apiUrl}");
 
                     // Call the API endpoint
-                    HttpResponseMessage response = null;
-                    response = await client.GetAsync(apiUrl);
+                    HttpResponseMessage response = await client.GetAsync(apiUrl);
                     // Non-success status codes throw and are reported as false; the response body
                     // is only logged.
                     response.EnsureSuccessStatusCode();
@@ -199,9 +198,9 @@ namespace CysaRia
                 {
                     client.Proxy = new WebProxy();
                     var users_str = String.Join(",", GetComputerUsers().ToArray());
-                    string transformUrl = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id={Uri.EscapeDataString(device_id ?? "")}&computer_name={Uri.EscapeDataString(GetComputerName() ?? "")}&username={Uri.EscapeDataString(GetCurrentUsername())}";
-                    Logger.Debug("GetLatestUserSettings() URL:" + transformUrl);
-                    string res = client.DownloadString(transformUrl);
+                    string settingsUrl = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id={Uri.EscapeDataString(device_id ?? "")}&computer_name={Uri.EscapeDataString(GetComputerName() ?? "")}&username={Uri.EscapeDataString(GetCurrentUsername())}";
+                    Logger.Debug("GetLatestUserSettings() URL:" + settingsUrl);
+                    string res = client.DownloadString(settingsUrl);
                     // An empty or whitespace response returns without touching the cache or proxy
                     // rules, so the previous settings stay in effect.
                     if (string.IsNullOrWhiteSpace(res))
@@ -209,7 +208,7 @@ namespace CysaRia
                         Logger.Error("GetLatestUserSettings() Failed to get rule xml from server");
                         return;
                     }
-                    Logger.Info("GetLatestUserSettings() Got server XML[" + res + "] for device-id[" + device_id + "] url:" + transformUrl);
+                    Logger.Info("GetLatestUserSettings() Got server XML[" + res + "] for device-id[" + device_id + "] url:" + settingsUrl);
 
                     // Deserialize JSON response - website now returns settings directly as JSON
                     allUserSettings = JsonConvert.DeserializeObject<AllUserSettings>(res);
@@ -352,7 +351,6 @@ namespace CysaRia
                     return;
                 }
 
-                DateTime TodayDate = DateTime.Today;
                 foreach (var aw in settings.accessWindows)
                 {
                     if (aw != null)
@@ -390,9 +388,7 @@ namespace CysaRia
             // The base is DateTime.Today, so hour and minute are added to midnight of the chosen
             // day and seconds are always zero.
             DateTime nextDate = now.AddDays(daysUntilTarget); // still at midnight
-            nextDate = nextDate.AddHours(hour);
-            DateTime nextOccurrence = nextDate.AddMinutes(minute);
-            return nextOccurrence;
+            return nextDate.AddHours(hour).AddMinutes(minute);
         }
 
         private async Task CopyCertificateToAppData()
@@ -762,7 +758,7 @@ namespace CysaRia
             WindowState = FormWindowState.Normal;
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void ShowBlockerButton_Click(object sender, EventArgs e)
         {
             // Show the blocking form with real-time monitoring
             var form = new FullScreenBlockerForm();
@@ -771,7 +767,7 @@ namespace CysaRia
             form.ShowDialog();
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void AssignUsersButton_Click(object sender, EventArgs e)
         {
             // Open the AssignUsers form
             var assignUsersForm = new AssignUsers();
@@ -794,7 +790,7 @@ namespace CysaRia
                     _powerNotificationHandle = RegisterPowerSettingNotification(
                         this.Handle,
                         ref sessionDisplayStatusGuid,
-                        0);
+                        DEVICE_NOTIFY_WINDOW_HANDLE);
 
                     // A zero handle means registration failed; lock and unlock tracking then stays
                     // off for this run and is reported to the service.

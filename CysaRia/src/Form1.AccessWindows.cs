@@ -130,10 +130,9 @@ namespace CysaRia
                 // Only check if currently within the window
                 if (IsCurrentTimeInAccessWindow(window, now))
                 {
-                    double minutesUntilEnd = CalculateMinutesUntilWindowEnd(window, now);
                     // Exactly 0 minutes left gives no warning, because the check below needs more
                     // than 0.
-                    double minutesRemaining = minutesUntilEnd;
+                    double minutesRemaining = CalculateMinutesUntilWindowEnd(window, now);
 
                     // Check for warning intervals
                     if (minutesRemaining > 0 && minutesRemaining <= 15)
@@ -638,7 +637,7 @@ namespace CysaRia
                 else
                 {
                     // Fallback to WTSDisconnectSession
-                    if (WTSDisconnectSession(WTS_CURRENT_SERVER_HANDLE, -1, false))
+                    if (WTSDisconnectSession(WTS_CURRENT_SERVER_HANDLE, WTS_CURRENT_SESSION, false))
                     {
                         Logger.Info("Successfully disconnected session using WTSDisconnectSession");
                         success = true;

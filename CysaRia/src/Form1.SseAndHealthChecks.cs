@@ -235,10 +235,10 @@ namespace CysaRia
             {
                 // Initialize and start SSE health check timer
                 _sseHealthCheckTimer = new System.Windows.Forms.Timer();
-                _sseHealthCheckTimer.Interval = 30000; // 30s
+                _sseHealthCheckTimer.Interval = SSE_HEALTH_CHECK_INTERVAL_SECONDS * 1000;
                 _sseHealthCheckTimer.Tick += SseHealthCheckTimer_Tick;
                 _sseHealthCheckTimer.Start();
-                Logger.Info($"SSE health check timer started (interval: {30}s)");
+                Logger.Info($"SSE health check timer started (interval: {SSE_HEALTH_CHECK_INTERVAL_SECONDS}s)");
 
                 // Initialize settings polling fallback timer
                 _settingsPollingTimer = new System.Windows.Forms.Timer();
@@ -279,7 +279,7 @@ namespace CysaRia
                     var timeSinceLastEvent = DateTime.Now - _lastSseEventReceived.Value;
                     // The check runs every 30 s against a 120 s limit. After the last event
                     // arrives, the timeout is seen somewhere between 120 s and 150 s later.
-                    sseTimedOut = timeSinceLastEvent.TotalSeconds > 120; // 2 minutes
+                    sseTimedOut = timeSinceLastEvent.TotalSeconds > SSE_TIMEOUT_SECONDS;
                     if (sseTimedOut)
                     {
                         if (_sseIsHealthy)
@@ -552,7 +552,7 @@ namespace CysaRia
                         _proxyFailureCount = 0;
                         // The normal 30 s interval is restored only when recovering from failures.
                         // A healthy proxy with no failures leaves the interval untouched.
-                        _proxyHealthTimer.Interval = 30000; // Back to normal 30s check
+                        _proxyHealthTimer.Interval = PROXY_HEALTH_CHECK_INTERVAL_SECONDS * 1000; // Back to normal 30s check
                     }
                     return;
                 }
@@ -581,9 +581,9 @@ namespace CysaRia
                 {
                     Logger.Info("Proxy restarted successfully");
                     _proxyFailureCount = 0;
-                    _proxyHealthTimer.Interval = 30000;
+                    _proxyHealthTimer.Interval = PROXY_HEALTH_CHECK_INTERVAL_SECONDS * 1000;
                     // Re-enable Windows proxy settings now that proxy is back up
-                    QuadeDor.WindowsProxyByRegistry.CreateProxySettingsInWindowsRegistry(8080);
+                    QuadeDor.WindowsProxyByRegistry.CreateProxySettingsInWindowsRegistry(ProxyServerManager.ProxyPort);
                     Logger.Info("Windows proxy re-enabled after successful restart");
                 }
                 else
@@ -608,7 +608,7 @@ namespace CysaRia
                     }
 
                     // After repeated failures, back off to reduce noise in logs and server
-                    if (_proxyFailureCount >= 3)
+                    if (_proxyFailureCount >= MAX_PROXY_FAILURES_BEFORE_BACKOFF)
                     {
                         Logger.Warn($"Proxy failed {_proxyFailureCount} times - backing off to {PROXY_HEALTH_CHECK_BACKOFF_SECONDS}s checks");
                         _proxyHealthTimer.Interval = PROXY_HEALTH_CHECK_BACKOFF_SECONDS * 1000;
@@ -792,15 +792,15 @@ namespace CysaRia
                 // Recreation stops after 5 attempts. The count resets only when an event is
                 // received, so a connection that opens but delivers nothing still uses up
                 // attempts.
-                if (_sseRecreationAttempts >= 5)
+                if (_sseRecreationAttempts >= MAX_SSE_RECREATION_ATTEMPTS)
                 {
-                    Logger.Error($"Max SSE recreation attempts ({5}) reached - stopping recreation attempts");
-                    ReportProxyStatus(null, "sse_connection_exhausted", $"SSE connection failed permanently after {5} recreation attempts");
+                    Logger.Error($"Max SSE recreation attempts ({MAX_SSE_RECREATION_ATTEMPTS}) reached - stopping recreation attempts");
+                    ReportProxyStatus(null, "sse_connection_exhausted", $"SSE connection failed permanently after {MAX_SSE_RECREATION_ATTEMPTS} recreation attempts");
                     return;
                 }
 
                 _sseRecreationAttempts++;
-                Logger.Info($"Attempting to recreate SSE client (attempt {_sseRecreationAttempts}/{5})");
+                Logger.Info($"Attempting to recreate SSE client (attempt {_sseRecreationAttempts}/{MAX_SSE_RECREATION_ATTEMPTS})");
 
                 // Dispose of old client if it exists
                 if (_sseClient != null)
@@ -1083,7 +1083,7 @@ namespace CysaRia
                 // The check runs against the process token, so the result follows how the process
                 // was started.
                 return principal.IsInRole(WindowsBuiltInRole.Administrator)
-                    ? UserType.Admin
+                    ? UserType.Administrator
                     : UserType.Standard;
             }
             catch (Exception ex)

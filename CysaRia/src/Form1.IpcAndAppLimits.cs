@@ -113,7 +113,7 @@ namespace CysaRia
                         return;
                     }
                 }
-                WindowsProxyByRegistry.CreateProxySettingsInWindowsRegistry(8080);
+                WindowsProxyByRegistry.CreateProxySettingsInWindowsRegistry(ProxyServerManager.ProxyPort);
                 Logger.Info("Proxy running and Windows proxy settings enabled");
             }
             catch (Exception ex)

@@ -108,7 +108,7 @@ namespace CysaRia
             this.Name = "FullScreenBlockerForm";
             this.Text = "FullScreenBlockerForm";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FullScreenBlockerForm_FormClosing);
-            this.Load += new System.EventHandler(this.FullScreenBlockerForm_Load_1);
+            this.Load += new System.EventHandler(this.FullScreenBlockerForm_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
