@@ -75,8 +75,7 @@ namespace WindowsNetworking
                         // loop.
                         using (obj)
                         {
-                            var id = obj["ProcessorID"] as string;
-                            return id;
+                            return obj["ProcessorID"] as string;
                         }
                     }
                 }
@@ -100,8 +99,7 @@ namespace WindowsNetworking
                         {
                             // Returned as-is; an empty string is not null and so is hashed instead
                             // of "UNKNOWN_UUID".
-                            var uuid = obj["UUID"] as string;
-                            return uuid;
+                            return obj["UUID"] as string;
                         }
                     }
                 }
