@@ -29,7 +29,7 @@ namespace Tests
         public QuadeDorFixture()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            Install(System.IO.Path.Combine(TestEnv.Root, "005_JalviDexWebsite/bin/Debug/net48"), "ProgramFiles/JalviDex/Service");
+            Install(System.IO.Path.Combine(TestEnv.Root, "JalviDexWebsite/bin/Debug/net48"), "ProgramFiles/JalviDex/Service");
             Install(System.IO.Path.Combine(TestEnv.Root, "CysaRia/bin/Debug/net48"), "ProgramFiles/JalviDex/CysaRia");
             Install(System.IO.Path.Combine(TestEnv.Root, "AppUpdater/bin/Debug/net48"), "ProgramFiles/JalviDex/AppUpdate");
             File.Copy(System.IO.Path.Combine(TestEnv.Root, "stubs/proxy/bin/Debug/net48/linux/3EyesProxy.exe"), Env.File("ProgramData/3Eyes/3Prox/3EyesProxy.exe"));

@@ -246,8 +246,8 @@ namespace QuadeDor
         {
             try
             {
-                var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion;
-                return string.IsNullOrEmpty(fvi) ? null : new Version(fvi);
+                var fileVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion;
+                return string.IsNullOrEmpty(fileVersion) ? null : new Version(fileVersion);
             }
             catch { return null; }
         }
@@ -1450,8 +1450,8 @@ namespace QuadeDor
             try
             {
                 // Standard user profile path
-                string systemDrive = Environment.GetEnvironmentVariable("SystemDrive") + "\\Users";
-                string standardPath = Path.Combine(systemDrive, username);
+                string usersRoot = Environment.GetEnvironmentVariable("SystemDrive") + "\\Users";
+                string standardPath = Path.Combine(usersRoot, username);
                 
                 if (Directory.Exists(standardPath))
                 {
@@ -1530,8 +1530,7 @@ namespace QuadeDor
                 string cleanUsername = username.Contains("\\") ? username.Split('\\').Last() : username;
                 
                 // Use hidden AppData folder that's harder to discover
-                string secureStoragePath = Path.Combine(@"C:\Users", cleanUsername, "AppData", "Local", "3Eyes", "BlockedFiles");
-                string blockedDir = secureStoragePath;
+                string blockedDir = Path.Combine(@"C:\Users", cleanUsername, "AppData", "Local", "3Eyes", "BlockedFiles");
                 Directory.CreateDirectory(blockedDir);
                 
                 // Generate unique filename to avoid conflicts
@@ -2108,14 +2107,12 @@ namespace QuadeDor
 
             try
             {
-                var responseTask = client.GetAsync(url, cancellationToken);
-                var response = responseTask.GetAwaiter().GetResult();
+                var response = client.GetAsync(url, cancellationToken).GetAwaiter().GetResult();
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     string jsonResponse = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                    AllUserSettings results = JsonConvert.DeserializeObject<AllUserSettings>(jsonResponse);
-                    return results;
+                    return JsonConvert.DeserializeObject<AllUserSettings>(jsonResponse);
                 }
                 else if (response.StatusCode == HttpStatusCode.NoContent)
                 {
@@ -2283,8 +2280,7 @@ namespace QuadeDor
 
                     Logger.Info($"Got server XML[{result}] for device-id[{device_id}] url:{url}");
 
-                    var xmlFromServer = XElement.Parse(result);
-                    return xmlFromServer;
+                    return XElement.Parse(result);
                 }
             }
             catch (Exception ex)

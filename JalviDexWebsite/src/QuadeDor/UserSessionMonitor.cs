@@ -475,16 +475,16 @@ namespace QuadeDor
                 {
                     using (mo) // Ensure ManagementObject is disposed
                     {
-                        String[] banana = new String[] { string.Empty, string.Empty }; // Initialize strings
+                        String[] argList = new String[] { string.Empty, string.Empty }; // Initialize strings
                         // GetOwner fills the out array as [user, domain]; the array must have two
                         // slots for the out parameters.
-                        var owner = mo.InvokeMethod("GetOwner", banana); // Invoke the method
+                        var returnValue = mo.InvokeMethod("GetOwner", argList); // Invoke the method
 
                         // GetOwner returns 0 on success
-                        if (Convert.ToInt32(owner) == 0)
+                        if (Convert.ToInt32(returnValue) == 0)
                         {
-                            string domain = banana[1];
-                            string user = banana[0];
+                            string domain = argList[1];
+                            string user = argList[0];
                             // Return in DOMAIN\User format, fallback to MACHINE\User if domain is empty
                             return string.IsNullOrEmpty(domain) ? $"{Environment.MachineName}\\{user}" : $"{domain}\\{user}";
                         }

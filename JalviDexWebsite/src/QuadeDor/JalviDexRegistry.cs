@@ -33,22 +33,19 @@ namespace QuadeDor
             // Handle potential null data gracefully, storing an empty string
             string dataToSet = valueData ?? string.Empty;
 
-            // Every value lives directly under HKLM\SOFTWARE\3eyes, with no per-user subkey; the
-            // two path variables always equal RegistrySubKeyPath.
+            // Every value lives directly under HKLM\SOFTWARE\3eyes, with no per-user subkey.
             try
             {
                 // Use LocalMachine for settings available to all users, requires admin rights
                 RegistryKey rootKey = Registry.LocalMachine;
-                string logical_key = $@"{RegistrySubKeyPath}";
-                string actualKeyPath = $@"{logical_key}";
                 // Use CreateSubKey to ensure the path exists.
-                using (RegistryKey actualKey = rootKey.CreateSubKey(actualKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree)) // Use ReadWriteSubTree when creating
+                using (RegistryKey actualKey = rootKey.CreateSubKey(RegistrySubKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree)) // Use ReadWriteSubTree when creating
                 {
                     // CreateSubKey returns an existing key or creates it; a null result is treated
                     // as failure and not thrown.
                     if (actualKey == null)
                     {
-                        Console.Error.WriteLine($"Error: Could not create or open registry key: HKLM\\{actualKeyPath}. Ensure you are running as Administrator.");
+                        Console.Error.WriteLine($"Error: Could not create or open registry key: HKLM\\{RegistrySubKeyPath}. Ensure you are running as Administrator.");
                         return false;
                     }
 
@@ -56,7 +53,7 @@ namespace QuadeDor
                     // replaced.
                     actualKey.SetValue(valueName, dataToSet, RegistryValueKind.String);
 
-                    Console.WriteLine($"Successfully set registry value: HKLM\\{actualKeyPath}\\{valueName} = \"{dataToSet}\"");
+                    Console.WriteLine($"Successfully set registry value: HKLM\\{RegistrySubKeyPath}\\{valueName} = \"{dataToSet}\"");
                     // Every failure path returns false and never throws, so callers must check the
                     // result.
                     return true; // Successfully set
@@ -100,18 +97,15 @@ namespace QuadeDor
             try
             {
                 RegistryKey rootKey = Registry.LocalMachine;
-                string logical_key = $@"{RegistrySubKeyPath}";
-                string actualKeyPath = $@"{logical_key}";
-
                 // Open the key for reading only. Returns null if it doesn't exist.
-                using (RegistryKey actualKey = rootKey.OpenSubKey(actualKeyPath, false))
+                using (RegistryKey actualKey = rootKey.OpenSubKey(RegistrySubKeyPath, false))
                 {
                     // A missing key, a missing value, a non-string value and an exception all
                     // return null, so callers cannot tell them apart.
                     if (actualKey == null)
                     {
                         // Key doesn't exist - this is not necessarily an error state.
-                        Console.WriteLine($"Registry Info: Key HKLM\\{actualKeyPath} not found.");
+                        Console.WriteLine($"Registry Info: Key HKLM\\{RegistrySubKeyPath} not found.");
                         return null; // Value cannot be read
                     }
 
@@ -120,7 +114,7 @@ namespace QuadeDor
 
                     if (value == null)
                     {
-                        Console.WriteLine($"Registry Info: Value '{valueName}' not found under HKLM\\{actualKeyPath}.");
+                        Console.WriteLine($"Registry Info: Value '{valueName}' not found under HKLM\\{RegistrySubKeyPath}.");
                         return null; // Value explicitly not found or is null
                     }
 

@@ -131,7 +131,6 @@ namespace QuadeDor
             {
                 Type tNetFwPolicy2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
                 var fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(tNetFwPolicy2);
-                int CurrentProfiles = fwPolicy2.CurrentProfileTypes;
 
                 // The rules are copied to a list first, so removing them does not disturb the
                 // enumeration.
@@ -187,7 +186,6 @@ namespace QuadeDor
                 {
                     Type tNetFwPolicy2 = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
                     var fwPolicy2 = (INetFwPolicy2)Activator.CreateInstance(tNetFwPolicy2);
-                    int CurrentProfiles = fwPolicy2.CurrentProfileTypes;
 
                     foreach (INetFwRule rule in fwPolicy2.Rules)
                     {
